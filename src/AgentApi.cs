@@ -99,31 +99,20 @@ internal interface IAgentApi:IDisposable
     /// Device access denial, 423 Locked and 503 Service Unavailable count as a pause instead of a
     /// failure.
     /// </summary>
-    bool IsDevicePause(Exception exception)=>exception is ControlDeviceAccessException||
-        exception is HttpRequestException{StatusCode:HttpStatusCode.Locked or
-            HttpStatusCode.ServiceUnavailable};
+    bool IsDevicePause(Exception exception);
     Task<MoveResponse> MoveWithReceiptAsync(string oldRelativePath,string newRelativePath,
-        bool replace,CancellationToken cancellationToken,string? operationId=null) =>
-        throw new NotSupportedException("This transport does not provide move-generation receipts");
+        bool replace,CancellationToken cancellationToken,string? operationId=null);
     /// <summary>
     /// By default the expected snapshot is ignored and the move falls back to the receipt call,
     /// which throws unless the transport overrides it.
     /// </summary>
     Task<MoveResponse> MoveWithSnapshotAsync(string oldRelativePath,string newRelativePath,
         bool replace,string operationId,string expectedSnapshot,
-        CancellationToken cancellationToken) =>
-        MoveWithReceiptAsync(oldRelativePath,newRelativePath,replace,cancellationToken,operationId);
+        CancellationToken cancellationToken);
     Task DownloadVersionAsync(RemoteFile file,string destination,CancellationToken cancellationToken,
-        Action<long,long>? progress=null)=>
-        DownloadAsync(file.Path,destination,cancellationToken,progress);
+        Action<long,long>? progress=null);
     Task<byte[]> ReadRangeAsync(RemoteFile file,long offset,int count,
-        CancellationToken cancellationToken)=>
-        throw new NotSupportedException("The server transport does not support online reads");
-    async Task<byte[]> ReadRangeWithProgressAsync(RemoteFile file,long offset,int count,
-        CancellationToken cancellationToken,Action<long,long>? progress)
-    {
-        // Progress reports zero of count before the read; no completion progress is reported here.
-        progress?.Invoke(0,count);
-        return await ReadRangeAsync(file,offset,count,cancellationToken);
-    }
+        CancellationToken cancellationToken);
+    Task<byte[]> ReadRangeWithProgressAsync(RemoteFile file,long offset,int count,
+        CancellationToken cancellationToken,Action<long,long>? progress);
 }

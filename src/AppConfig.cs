@@ -151,7 +151,7 @@ internal static class AutomaticUpdate
             {
                 throw new InvalidDataException("Update package size mismatch");
             }
-            await using (var stream = new FileStream(temporary, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan))
+            using (var stream = new FileStream(temporary, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan))
             {
                 var digest = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(stream, cancellationToken));
                 if (!digest.Equals(command.Sha256, StringComparison.OrdinalIgnoreCase))
@@ -262,7 +262,7 @@ internal static class AutomaticUpdate
         // A missing file or a wrong length returns false without opening the file; the digest
         // comparison ignores case because ToHexString yields uppercase.
         if (!File.Exists(path) || new FileInfo(path).Length != command.Size) { return false; }
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan);
         var digest = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(stream, token));
         return digest.Equals(command.Sha256, StringComparison.OrdinalIgnoreCase);
     }

@@ -173,7 +173,7 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
                     _updateDrain.Checkpoint();
                     var upload = _uploads.Find(path);
                     var uploadResponse = await SendImmutableUploadAsync(upload, _cancellation.Token,
-                        transferKind: upload.Size < LargeUploadThreshold ? TransferWorkKind.SmallMetadata : TransferWorkKind.Large)
+                        admissionKind: upload.Size < LargeUploadThreshold ? TransferWorkKind.SmallUpload : TransferWorkKind.LargeUpload)
                         .ConfigureAwait(false);
                     if (!uploadResponse.Ok) throw new IOException(uploadResponse.Error ?? "upload_failed");
                 }

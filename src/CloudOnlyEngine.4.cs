@@ -31,9 +31,9 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
                 // touches either of them while the copy runs.
                 await OutsideNamespaceGateWithAdmissionAsync<bool>([path, conflict], TransferWorkKind.LocalCopy, () => { }, async () =>
                 {
-                    await using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read,
+                    using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read,
                         131072, FileOptions.SequentialScan | FileOptions.Asynchronous);
-                    await using var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None,
+                    using var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None,
                         131072, FileOptions.SequentialScan | FileOptions.Asynchronous);
                     var buffer = new byte[131072];
                     long copied = 0;

@@ -354,54 +354,6 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
         }
     }
 
-    /// <summary>
-    /// During an update drain, a namespace request is admitted only by waiting for overlapping
-    /// network work that is already running. If nothing overlaps, the request fails at once instead
-    /// of starting new traffic.
-    /// </summary>
-    private async Task<T> OutsideNamespaceGateAsync<T>(string path, Func<Task<T>> send)
-    {
-        while (true)
-        {
-            Task[]? pending = null;
-            var admitted = false;
-            lock (_updateAdmissionGate)
-            {
-                _operationGate.Wait(_cancellation.Token);
-                if (!_updateDrain.Requested)
-                    admitted = true;
-                else
-                {
-                    lock (_stateGate)
-                    {
-                        pending = _networkOperations
-                            .Where(entry => IsSameOrChild(path, entry.Key) || IsSameOrChild(entry.Key, path))
-                            .Select(entry => entry.Value.Task)
-                            .ToArray();
-                    }
-                    if (pending.Length == 0)
-                    {
-                        _operationGate.Release();
-                        throw new IOException("รอคำสั่งย้ายไฟล์สำเร็จก่อนเปิด", unchecked((int)0x80070020));
-                    }
-                }
-            }
-            if (admitted)
-            {
-                try
-                {
-                    return await send();
-                }
-                finally
-                {
-                    _operationGate.Release();
-                }
-            }
-            _operationGate.Release();
-            await Task.WhenAll(pending!).WaitAsync(_cancellation.Token);
-        }
-    }
-
     private async Task<T> OutsideNamespaceGateWithAdmissionAsync<T>(string path, TransferWorkKind kind,
         Action admitted, Func<Task<T>> send, bool foregroundRead = false) =>
             await OutsideNamespaceGateWithAdmissionAsync(new[] { path }, kind, admitted, send, foregroundRead);

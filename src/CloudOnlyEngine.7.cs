@@ -90,11 +90,11 @@ sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable, IMirror
             if ((attributes & (FileAttributes.SparseFile | FileAttributes.ReparsePoint)) != 0) return;
             // FileShare.None keeps other openers out from the hash through the release, even while
             // the gate is not held.
-            openStream = new FileStream(path, DiagFileMode.Open, FileAccess.ReadWrite, FileShare.None, 128 * 1024, useAsync: false);
+            openStream = new FileStream(path, DiagFileMode.Open, System.IO.FileAccess.ReadWrite, FileShare.None, 128 * 1024, useAsync: false);
         }
         finally { _operationGate.Release(); }
         // Hashing runs outside the gate so that a long read does not block other namespace work.
-        await using (openStream)
+        using (openStream)
         {
             var openHash = Convert.ToHexString(await SHA256.HashDataAsync(openStream!, cancellationToken));
             if (openStream!.Length != remote!.Size || !string.Equals(openHash, remote.Sha256, StringComparison.OrdinalIgnoreCase))

@@ -7,6 +7,6 @@ internal enum ControlPlaneBridgeRecovery
 {
     None,
     LegacyRestored,
-    ContinuePostgres,
+    PostgresConfirmationPending,
     Blocked,
 }

@@ -19,7 +19,7 @@ internal static class DirectFileDownload
         response.EnsureSuccessStatusCode();
         if (response.Content.Headers.ContentLength > 32768)
             throw new IOException("File identity response too large");
-        await using var input = await response.Content.ReadAsStreamAsync(token);
+        using var input = await response.Content.ReadAsStreamAsync(token);
         // One byte over the limit lets a body larger than 32768 bytes be detected even when no
         // Content-Length was sent.
         var buffer = new byte[32769];
@@ -71,7 +71,7 @@ internal static class DirectFileDownload
         var ownsStaging = false;
         try
         {
-            await using (var output = new FileStream(staging, FileMode.CreateNew,
+            using (var output = new FileStream(staging, FileMode.CreateNew,
                 FileAccess.Write, FileShare.None, 262144,
                 FileOptions.Asynchronous | FileOptions.SequentialScan))
             {

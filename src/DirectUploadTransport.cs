@@ -202,7 +202,7 @@ internal static class DirectUploadTransport
     {
         var url = baseUrl.TrimEnd('/') + (postgresControl ? GbxDesktopSurface.DataPath : "/api/rest/v1.0.0/device-multipart.php");
         using var response = await client.PostAsync(url, new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json"), ct);
-        await using var stream = await response.Content.ReadAsStreamAsync(ct);
+        using var stream = await response.Content.ReadAsStreamAsync(ct);
         var buffer = new MemoryStream();
         await stream.CopyToAsync(buffer, ct);
         var bytes = buffer.ToArray();

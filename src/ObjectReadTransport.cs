@@ -75,7 +75,7 @@ static partial class ObjectReadTransport
             contentRange.Length != ticket.FileSize)
             throw new IOException("Cloud object range identity is incomplete");
         ValidateIdentityHeaders(response, ticket);
-        await using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
         var bytes = new byte[ticket.Length];
         await input.ReadExactlyAsync(bytes, cancellationToken);
         // A further byte after the expected length means the body was longer than declared, so the

@@ -178,7 +178,7 @@ namespace CylaVel
             using var response = await _control.GetAsync(auth, HttpCompletionOption.ResponseHeadersRead, ct);
             if (!response.IsSuccessStatusCode) throw new HttpRequestException("Read authorization unavailable", null, response.StatusCode);
             if (response.Content.Headers.ContentLength is > 32768) throw new IOException("Oversized read window metadata");
-            await using var stream = await response.Content.ReadAsStreamAsync(ct);
+            using var stream = await response.Content.ReadAsStreamAsync(ct);
             // The buffer is one byte over the 32 KiB limit. Filling it completely proves oversized
             // metadata even when no Content-Length was sent.
             var metadata = new byte[32769]; var received = 0;
@@ -211,7 +211,7 @@ namespace CylaVel
             var range = body.Content.Headers.ContentRange;
             if (range?.From != ticket.Offset || range.To != ticket.Offset + ticket.Length - 1 || range.Length != file.Size) throw new IOException("Object window range differs");
             var bytes = new byte[ticket.Length];
-            await using var input = await body.Content.ReadAsStreamAsync(ct);
+            using var input = await body.Content.ReadAsStreamAsync(ct);
             try
             {
                 var used = 0;

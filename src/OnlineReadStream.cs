@@ -30,7 +30,7 @@ internal sealed class OnlineReadStream : Stream
     /// </summary>
     public override long Position { get => position; set { if (value < 0) throw new ArgumentOutOfRangeException(nameof(value)); position = value; } }
     public override int Read(byte[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
-    public override int Read(Span<byte> destination)
+    public int Read(Span<byte> destination)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
         ensureOnline();

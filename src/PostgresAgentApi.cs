@@ -198,7 +198,7 @@ internal sealed class PostgresAgentApi:IAgentApi,IDisposable,IOrderedNamespaceRe
         const int MaximumPageBytes=4*1024*1024;
         if(response.Content.Headers.ContentLength>MaximumPageBytes)
             throw new InvalidDataException("Namespace rebase page too large");
-        await using Stream input=await response.Content.ReadAsStreamAsync(cancellationToken);
+        using Stream input=await response.Content.ReadAsStreamAsync(cancellationToken);
         using MemoryStream output=new();
         byte[] buffer=new byte[16*1024];int count;
         while((count=await input.ReadAsync(buffer,cancellationToken))!=0) {
@@ -302,7 +302,7 @@ internal sealed class PostgresAgentApi:IAgentApi,IDisposable,IOrderedNamespaceRe
             file.Sha256==null || file.Sha256.Length!=64 || file.Sha256.Any(c=>!Uri.IsHexDigit(c)))
             throw new InvalidDataException("A complete file generation is required for hydration");
         const int Chunk=256*1024;
-        await using FileStream output=new(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None,262144,FileOptions.Asynchronous);
+        using FileStream output=new(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None,262144,FileOptions.Asynchronous);
         using IncrementalHash hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         long offset=0;
         progress?.Invoke(0,file.Size);
@@ -349,7 +349,7 @@ internal sealed class PostgresAgentApi:IAgentApi,IDisposable,IOrderedNamespaceRe
         }
         response.EnsureSuccessStatusCode();
         if(response.Content.Headers.ContentLength>limit)throw new InvalidDataException("Control response too large");
-        await using Stream input=await response.Content.ReadAsStreamAsync(deadline.Token);
+        using Stream input=await response.Content.ReadAsStreamAsync(deadline.Token);
         using MemoryStream output=new();
         byte[] buffer=new byte[16*1024];int count;
         while((count=await input.ReadAsync(buffer,deadline.Token))!=0) {

@@ -50,7 +50,7 @@ internal static class PostgresChangeTransport {
             > MaximumResponseBytes) {
             throw new InvalidDataException("Change page too large");
         }
-        await using Stream input = await response.Content.ReadAsStreamAsync(
+        using Stream input = await response.Content.ReadAsStreamAsync(
             cancellationToken);
         using MemoryStream output = new();
         byte[] buffer = new byte[16 * 1024];

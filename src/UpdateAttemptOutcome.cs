@@ -12,5 +12,11 @@ internal enum UpdateAttemptOutcome
     Deferred,
     Failed,
     Cancelled,
-    Launched
+    Launched,
+    Superseded,
+    NotNewer,
+    /// <summary>
+    /// Ready is the Deferred outcome seen by the caller: the package is verified and kept.
+    /// </summary>
+    Ready = Deferred
 }

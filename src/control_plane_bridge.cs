@@ -6,8 +6,6 @@ using System.Windows.Forms;
 
 namespace CylaVel;
 
-internal enum ControlPlaneBridgeRecovery { None, LegacyRestored, PostgresConfirmationPending, Blocked }
-
 /// <summary>
 /// Recoverable credential and cache transaction between control planes. The journaled plan
 /// and legacy archive make every credential/cache/drive-mode step retryable.

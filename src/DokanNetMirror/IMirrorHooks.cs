@@ -4,8 +4,8 @@ using FILE_ACCESS = System.IO.FileAccess;
 namespace DokanNetMirror;
 
 /// <summary>
-/// Callbacks the mirror makes around file system operations on cached entries; default members pass
-/// straight through to the basic notifications.
+/// Callbacks the mirror makes around file system operations on cached entries; implementers pass
+/// the composite members straight through to the basic notifications.
 /// </summary>
 internal interface IMirrorHooks {
     void PrepareFile(string relativePath, string cachePath, bool preserveExistingContent);
@@ -16,37 +16,27 @@ internal interface IMirrorHooks {
     void EntryDeleted(string relativePath, bool isDirectory);
     void EntryMoved(string oldRelativePath, string newRelativePath, bool isDirectory, bool replace);
     bool IsEntryHidden(string relativePath);
-    bool CanAccessDrive => true;
-    void NotifyEntryChanged(string relativePath) { }
+    bool CanAccessDrive { get; }
+    void NotifyEntryChanged(string relativePath);
     /// <summary>
     /// Default keeps the cache file length as the length shown on the drive.
     /// </summary>
-    long VisibleFileLength(string relativePath, long localLength) => localLength;
+    long VisibleFileLength(string relativePath, long localLength);
     Stream OpenDataFile(string relativePath, string cachePath, bool preserveExistingContent,
-        bool created, bool writable, Func<FileStream> open) =>
-        OpenFile(relativePath, cachePath, preserveExistingContent, created, writable, open);
+        bool created, bool writable, Func<FileStream> open);
     /// <summary>
     /// Order is prepare, open, then notify. If FileOpened throws, the stream is disposed and
     /// FileClosed is reported so every open notification is paired with a close.
     /// </summary>
     FileStream OpenFile(string relativePath, string cachePath, bool preserveExistingContent,
-        bool created, bool writable, Func<FileStream> open)
-    {
-        PrepareFile(relativePath, cachePath, preserveExistingContent);
-        var stream = open();
-        try { FileOpened(relativePath, cachePath, created, writable); return stream; }
-        catch { stream.Dispose(); FileClosed(relativePath, cachePath); throw; }
-    }
+        bool created, bool writable, Func<FileStream> open);
     /// <summary>
     /// The notification follows the action, so nothing is reported when create, deleteCache or move
     /// throws.
     /// </summary>
-    void PerformDirectoryCreate(string relativePath, string cachePath, Action create)
-    { create(); DirectoryCreated(relativePath, cachePath); }
-    void DeleteRequested(string relativePath, string cachePath, bool isDirectory) { }
-    void DeleteRequestCompleted(string relativePath, bool deletePending) { }
-    void PerformDelete(string relativePath, bool isDirectory, Action deleteCache)
-    { deleteCache(); EntryDeleted(relativePath, isDirectory); }
-    void PerformMove(string oldPath, string newPath, bool isDirectory, bool replace, Action move)
-    { move(); EntryMoved(oldPath, newPath, isDirectory, replace); }
+    void PerformDirectoryCreate(string relativePath, string cachePath, Action create);
+    void DeleteRequested(string relativePath, string cachePath, bool isDirectory);
+    void DeleteRequestCompleted(string relativePath, bool deletePending);
+    void PerformDelete(string relativePath, bool isDirectory, Action deleteCache);
+    void PerformMove(string oldPath, string newPath, bool isDirectory, bool replace, Action move);
 }
