@@ -79,7 +79,7 @@ internal static class AgentConnection
 internal sealed class ControlDeviceAccessException:HttpRequestException
 {
     public ControlDeviceAccessException(HttpStatusCode status):
-        base("Control service denied device access",null,status){}
+        base("Control service denied device access"){this.WithStatus(status);}
 }
 internal interface IAgentApi:IDisposable
 {

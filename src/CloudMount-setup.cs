@@ -185,7 +185,7 @@ internal sealed class TransferPressure
         // failure leaves the limits alone.
         if (error is not HttpRequestException
             {
-                StatusCode: System.Net.HttpStatusCode.TooManyRequests or System.Net.HttpStatusCode.BadGateway
+                StatusCode: (System.Net.HttpStatusCode)429 or System.Net.HttpStatusCode.BadGateway
                     or System.Net.HttpStatusCode.ServiceUnavailable or System.Net.HttpStatusCode.GatewayTimeout
             }) return;
         lock (_gate)

@@ -578,7 +578,7 @@ namespace CylaVel
                     if (response.Error == "device_not_active")
                         throw new DevicePausedException();
                     if (string.Equals(response.Error, "system_maintenance", StringComparison.OrdinalIgnoreCase))
-                        throw new HttpRequestException("ระบบอยู่ระหว่างบำรุงรักษา", null, HttpStatusCode.ServiceUnavailable);
+                        throw new HttpRequestException("ระบบอยู่ระหว่างบำรุงรักษา", null).WithStatus(HttpStatusCode.ServiceUnavailable);
                     if (!response.Ok || response.File is null)
                         throw new IOException(response.Error ?? "upload_failed");
                     _uploads.Complete(pending);
@@ -607,7 +607,7 @@ namespace CylaVel
                 if (response.Error == "device_not_active")
                     throw new DevicePausedException();
                 if (string.Equals(response.Error, "system_maintenance", StringComparison.OrdinalIgnoreCase))
-                    throw new HttpRequestException("ระบบอยู่ระหว่างบำรุงรักษา", null, HttpStatusCode.ServiceUnavailable);
+                    throw new HttpRequestException("ระบบอยู่ระหว่างบำรุงรักษา", null).WithStatus(HttpStatusCode.ServiceUnavailable);
                 if (!response.Ok || response.File is null)
                     throw new IOException(response.Error ?? "upload_failed");
                 _uploads.Complete(pending);

@@ -281,7 +281,7 @@ internal static class DirectUploadTransport
         using var response = await data.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         // The status code is carried on the exception so that Retryable can inspect it in the
         // caller.
-        if (!response.IsSuccessStatusCode) throw new HttpRequestException("Direct storage upload did not complete", null, response.StatusCode);
+        if (!response.IsSuccessStatusCode) throw new HttpRequestException("Direct storage upload did not complete", null).WithStatus(response.StatusCode);
         var versions = response.Headers.TryGetValues("x-amz-version-id", out var versionValues) ? versionValues.Take(2).ToArray() : Array.Empty<string>();
         // A single-part PUT must return exactly one real version id. That id is what gets passed
         // to "complete" as the etag.
@@ -310,8 +310,8 @@ internal static class DirectUploadTransport
     /// 403 is retried because every retry also fetches a fresh ticket, which replaces an expired
     /// signature. 507 is excluded from the 5xx range.
     /// </summary>
-    private static bool Retryable(HttpStatusCode? code) => code is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests or HttpStatusCode.Forbidden
-        || code is >= (HttpStatusCode)500 and not HttpStatusCode.InsufficientStorage;
+    private static bool Retryable(HttpStatusCode? code) => code is HttpStatusCode.RequestTimeout or (HttpStatusCode)429 or HttpStatusCode.Forbidden
+        || code is >= (HttpStatusCode)500 and not (HttpStatusCode)507;
     private static string Text(JsonElement node, string name) => node.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : throw new IOException("Missing upload metadata field");
     private static long Integer(JsonElement node, string name) => node.TryGetProperty(name, out var value) && value.TryGetInt64(out var number) ? number : throw new IOException("Invalid upload numeric field");
     private static string Hex(byte[] value) => Convert.ToHexString(value).ToLowerInvariant();
@@ -364,7 +364,7 @@ internal static class DirectUploadTransport
         protected override bool TryComputeLength(out long length) { length = part.Size; return true; }
         // Older framework transport signature.
         protected override Task SerializeToStreamAsync(Stream stream, TransportContext context) => SerializeToStreamAsync(stream, context, CancellationToken.None);
-        protected override async Task SerializeToStreamAsync(Stream stream, TransportContext context, CancellationToken ct)
+        protected async Task SerializeToStreamAsync(Stream stream, TransportContext context, CancellationToken ct)
         {
             var buffer = ArrayPool<byte>.Shared.Rent(BlockBytes);
             long sent = 0;

@@ -46,7 +46,7 @@ static partial class ObjectReadTransport
         if (!ticketResponse.IsSuccessStatusCode)
             throw new HttpRequestException(
                 "ไม่สามารถขอสิทธิ์อ่านไฟล์จากคลาวด์ได้",
-                null, ticketResponse.StatusCode);
+                null).WithStatus(ticketResponse.StatusCode);
         var ticketBody = await ticketResponse.Content.ReadAsStringAsync(cancellationToken);
 
         var ticket = ParseTicket(ticketBody, file, offset, requestedCount, controlOrigin);
@@ -90,7 +90,7 @@ static partial class ObjectReadTransport
             throw new IOException("Cloud object range failed its integrity check");
         }
         // Only the caller's count is returned from the verified chunk.
-        return bytes.Length <= count ? bytes : bytes[..count];
+        return bytes.Length <= count ? bytes : bytes.AsSpan(0, count).ToArray();
     }
 
     private static void ValidateIdentityHeaders(

@@ -164,7 +164,7 @@ namespace CylaVel
         /// A missing status code means the request failed before any response arrived.
         /// </summary>
         private static bool Retryable(Exception ex) => ex is OperationCanceledException or EndOfStreamException
-            || ex is HttpRequestException request && (request.StatusCode is null or HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests || (int)request.StatusCode.Value >= 500);
+            || ex is HttpRequestException request && (request.StatusCode is null or HttpStatusCode.RequestTimeout or (HttpStatusCode)429 || (int)request.StatusCode.Value >= 500);
 
         private async Task<Window> FetchAsync(RemoteFile file, long offset, CancellationToken cancellationToken, Action<long, long>? progress)
         {
@@ -176,7 +176,7 @@ namespace CylaVel
             var auth = _baseUrl.TrimEnd('/') + (_postgresControl ? "/api/v2/read_window.php" : "/api/agent/object_read_window.php") + "?path=" + Uri.EscapeDataString(file.Path)
                 + $"&revision={file.Revision}&offset={offset}&window_bytes={_windowBytes}&sha256=" + Uri.EscapeDataString(file.Sha256.ToLowerInvariant());
             using var response = await _control.GetAsync(auth, HttpCompletionOption.ResponseHeadersRead, ct);
-            if (!response.IsSuccessStatusCode) throw new HttpRequestException("Read authorization unavailable", null, response.StatusCode);
+            if (!response.IsSuccessStatusCode) throw new HttpRequestException("Read authorization unavailable", null).WithStatus(response.StatusCode);
             if (response.Content.Headers.ContentLength is > 32768) throw new IOException("Oversized read window metadata");
             using var stream = await response.Content.ReadAsStreamAsync(ct);
             // The buffer is one byte over the 32 KiB limit. Filling it completely proves oversized
@@ -201,7 +201,7 @@ namespace CylaVel
             using var body = await _data.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
             // Transient statuses become retryable HttpRequestException before the identity checks.
             // Otherwise they would fail permanently as an IOException.
-            if (body.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests || (int)body.StatusCode >= 500) throw new HttpRequestException("Object window unavailable", null, body.StatusCode);
+            if (body.StatusCode is HttpStatusCode.RequestTimeout or (HttpStatusCode)429 || (int)body.StatusCode >= 500) throw new HttpRequestException("Object window unavailable", null).WithStatus(body.StatusCode);
             // HEAD must answer 200 with the full file size. GET must answer 206 with exactly the
             // ticket length. Version and content hash must match too.
             if ((int)body.StatusCode != (ticket.Method == "HEAD" ? 200 : 206) || body.Content.Headers.ContentLength != (ticket.Method == "HEAD" ? file.Size : ticket.Length)

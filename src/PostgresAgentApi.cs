@@ -190,7 +190,7 @@ internal sealed class PostgresAgentApi:IAgentApi,IDisposable,IOrderedNamespaceRe
         if(response.RequestMessage?.RequestUri!=uri)
             throw new InvalidDataException("Namespace rebase response redirected");
         if(response.StatusCode is System.Net.HttpStatusCode.Unauthorized or
-            System.Net.HttpStatusCode.Forbidden or System.Net.HttpStatusCode.Locked) {
+            System.Net.HttpStatusCode.Forbidden or (System.Net.HttpStatusCode)423) {
             RevokeCachedAccess();
             throw new ControlDeviceAccessException(response.StatusCode);
         }
@@ -343,7 +343,7 @@ internal sealed class PostgresAgentApi:IAgentApi,IDisposable,IOrderedNamespaceRe
         // 401, 403 and 423 drop cached access before throwing, so no later read reuses state the
         // server has withdrawn. IsDevicePause recognises this exception.
         if(response.StatusCode is System.Net.HttpStatusCode.Unauthorized or
-            System.Net.HttpStatusCode.Forbidden or System.Net.HttpStatusCode.Locked) {
+            System.Net.HttpStatusCode.Forbidden or (System.Net.HttpStatusCode)423) {
             RevokeCachedAccess();
             throw new ControlDeviceAccessException(response.StatusCode);
         }

@@ -294,7 +294,7 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
                 StringComparison.OrdinalIgnoreCase))
                 throw new HttpRequestException(
                     "ระบบอยู่ระหว่างบำรุงรักษา",
-                    null,
+                    null).WithStatus(
                     HttpStatusCode.ServiceUnavailable);
             if (!response.Ok || response.File == null)
                 throw new IOException(response.Error ?? "upload_failed");
