@@ -87,3 +87,24 @@ internal static class CompatExtensions
         }
     }
 }
+
+/// <summary>
+/// Positional reads on a shared handle. Every reader of the handle goes through here, so the
+/// handle's position is moved only under this lock and never seen by another reader.
+/// </summary>
+internal static class RandomAccess
+{
+    public static Task<int> ReadAsync(Microsoft.Win32.SafeHandles.SafeFileHandle handle, Memory<byte> buffer, long fileOffset, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        lock (handle)
+        {
+            using var stream = new FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(handle.DangerousGetHandle(), false), FileAccess.Read, 1);
+            stream.Seek(fileOffset, SeekOrigin.Begin);
+            var array = new byte[buffer.Length];
+            var read = stream.Read(array, 0, array.Length);
+            array.AsSpan(0, read).CopyTo(buffer.Span);
+            return Task.FromResult(read);
+        }
+    }
+}

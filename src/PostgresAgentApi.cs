@@ -22,12 +22,12 @@ internal sealed class PostgresAgentApi:IAgentApi,IDisposable,IOrderedNamespaceRe
         return session.DownloadAsync(_control,progress,token);
     }
     internal async Task ReportClientUpdateAsync(string command,string status,int progress,
-        string? error,CancellationToken token,UpdateRollbackReport? rollback=null) {
+        string? error=null,CancellationToken cancellationToken=default,UpdateRollbackReport? rollback=null) {
         object payload=rollback==null?
             new{command,status,progress,error=error??""}:
             new{command,status,progress,error=error??"",rollback};
         using JsonDocument response=JsonDocument.Parse(await SendAsync("client_update_status",
-            payload,8192,token));
+            payload,8192,cancellationToken));
         if(!response.RootElement.GetProperty("ok").GetBoolean())
             throw new InvalidDataException("Update status acknowledgement failed");
         // When the status is applying, the server must also set accepted to true; any other status
@@ -166,7 +166,7 @@ internal sealed class PostgresAgentApi:IAgentApi,IDisposable,IOrderedNamespaceRe
         long? through,
         int limit,
         CancellationToken cancellationToken)=>
-            await PostgresChangePull.FetchAsync(
+            await PostgresChangeTransport.FetchAsync(
                 _control,
                 _origin,
                 cursor,

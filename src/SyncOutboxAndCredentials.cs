@@ -86,8 +86,8 @@ internal sealed class SyncMoveOutbox
         // A move already committed is not sent again; its saved receipt is returned instead.
         if (entry.Committed) return entry.Receipt ?? new MoveResponse { Ok = true };
         var receipt = entry.ExpectedSnapshot is null
-            ? await api.MoveWithReceiptAsync(entry.OldPath, entry.NewPath, cancellationToken: ct, operationId: entry.Id)
-            : await api.MoveWithSnapshotAsync(entry.OldPath, entry.NewPath, operationId: entry.Id,
+            ? await api.MoveWithReceiptAsync(entry.OldPath, entry.NewPath, replace: false, cancellationToken: ct, operationId: entry.Id)
+            : await api.MoveWithSnapshotAsync(entry.OldPath, entry.NewPath, replace: false, operationId: entry.Id,
                 expectedSnapshot: entry.ExpectedSnapshot!, cancellationToken: ct);
         // The receipt is kept only if it can be saved; on a failed write the entry is rolled back
         // to uncommitted, so the next SendAsync resends under the same Id.

@@ -1,0 +1,51 @@
+using System.Diagnostics;
+
+namespace CylaVel;
+
+/// <summary>
+/// The running program's own executable: its version and its fingerprint. Under Mono the process
+/// is mono itself, so the executable is found from this assembly, never from the process.
+/// </summary>
+internal sealed class RuntimeExecutableIdentity
+{
+    private static readonly Lazy<RuntimeExecutableIdentity> LazyCurrent = new(() => new RuntimeExecutableIdentity(ExecutablePath()));
+    private readonly Task<RuntimeFingerprint> _fingerprint;
+
+    private RuntimeExecutableIdentity(string path)
+    {
+        Path = path;
+        _fingerprint = Task.Run(() =>
+        {
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
+            return new RuntimeFingerprint(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)).ToLowerInvariant(), stream.Length);
+        });
+    }
+
+    public static RuntimeExecutableIdentity Current => LazyCurrent.Value;
+
+    public string Path { get; }
+
+    /// <summary>
+    /// Completes once the fingerprint has been computed.
+    /// </summary>
+    public Task Completion => _fingerprint;
+
+    public static string RunningVersion { get; } =
+        FileVersionInfo.GetVersionInfo(ExecutablePath()).ProductVersion ?? "0.0.0.0";
+
+    public RuntimeFingerprint Snapshot() => _fingerprint.GetAwaiter().GetResult();
+
+    /// <summary>
+    /// What every heartbeat reports about the program that sends it.
+    /// </summary>
+    public static object HeartbeatPayload()
+    {
+        var fingerprint = Current.Snapshot();
+        return new { client_version = RunningVersion, executable_sha256 = fingerprint.Sha256, executable_size = fingerprint.Size };
+    }
+
+    /// <summary>
+    /// This class is compiled into CylaVel.exe, so its assembly's file is the executable.
+    /// </summary>
+    private static string ExecutablePath() => typeof(RuntimeExecutableIdentity).Assembly.Location;
+}
