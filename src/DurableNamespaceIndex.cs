@@ -210,7 +210,7 @@ internal sealed class DurableNamespaceIndex : IDisposable
                         // synthesized tombstone gets 11. The checked add throws instead of
                         // wrapping.
                         next=checked(next+1);
-                        var tombstone=System.Text.Json.JsonSerializer.SerializeToElement(new { path=source.Path,revision=state.Plan.Through,directory=string.Equals(row[2],"directory",StringComparison.Ordinal) });
+                        var tombstone=System.Text.Json.JsonSerializer.SerializeToElement(new { path=source.Path,revision=state.Plan.Through,is_directory=string.Equals(row[2],"directory",StringComparison.Ordinal) });
                         var change=new OrderedChange(next,state.Plan.Through,"tombstone",tombstone);
                         _db.Rows("INSERT INTO rebase_entries(path_key,event,event_id,revision,kind,pending,ordinal) VALUES(?,?,?,?,?,1,?)",
                             row[0],System.Text.Json.JsonSerializer.Serialize(change),next,state.Plan.Through,"tombstone",next);
