@@ -119,7 +119,7 @@ namespace CylaVel
                     }
                     UpdateQueue(relative, "download", SyncQueuePhase.Done, true, remote.Size, remote.Size);
                 }
-                catch (Exception exception) when (CloudOnlyEngine.IsDevicePaused(exception))
+                catch (Exception exception) when (IsDevicePaused(exception))
                 {
                     SetServerAvailability(false, CloudOnlyEngine.DevicePauseStatus(exception));
                     UpdateQueue(relative, "download", SyncQueuePhase.Queued, false);
@@ -529,7 +529,7 @@ namespace CylaVel
 
             // At most one replay is scheduled at a time; the flag is set from 0 to 1 atomically.
             if (Interlocked.CompareExchange(ref _metadataScheduled, 1, 0) != 0) return;
-            QueueOperation(MetadataReplayAsync, null);
+            QueueOperation(DrainMetadataAsync, null);
         }
 
         private string ComputeMoveSourceSnapshot()

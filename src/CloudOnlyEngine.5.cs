@@ -51,6 +51,8 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
     }
     private sealed class DevicePausedException : IOException
     {
+        public DevicePausedException() { }
+        public DevicePausedException(string reason) : base(reason) { }
     }
     public bool OnlineOnly { get; }
     public bool CanAccessDrive => !OnlineOnly || (Volatile.Read(ref _availabilityKnown) != 0 && !IsSyncPaused);
@@ -359,73 +361,12 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
             await OutsideNamespaceGateWithAdmissionAsync(new[] { path }, kind, admitted, send, foregroundRead);
 
     /// <summary>
-    /// This follows the same drain rule as OutsideNamespaceGateAsync. In addition, an admitted
-    /// request holds both _operationGate and a transfer lease until send finishes. The lease is
-    /// disposed before the gate is released.
+    /// Every caller holds _operationGate; the transport releases it for the admission wait and
+    /// the send and takes it back before returning.
     /// </summary>
-    private async Task<T> OutsideNamespaceGateWithAdmissionAsync<T>(IEnumerable<string> paths,
-        TransferWorkKind kind, Action admitted, Func<Task<T>> send, bool foregroundRead = false)
-    {
-        var affectedPaths = paths.ToArray();
-        while (true)
-        {
-            Task[]? pending = null;
-            var entered = false;
-            lock (_updateAdmissionGate)
-            {
-                _operationGate.Wait(_cancellation.Token);
-                if (!_updateDrain.Requested)
-                    entered = true;
-                else
-                {
-                    lock (_stateGate)
-                    {
-                        pending = _networkOperations
-                            .Where(entry => affectedPaths.Any(path =>
-                                IsSameOrChild(path, entry.Key) || IsSameOrChild(entry.Key, path)))
-                            .Select(entry => entry.Value.Task)
-                            .ToArray();
-                    }
-                    if (pending.Length == 0)
-                    {
-                        _operationGate.Release();
-                        throw new IOException("รอคำสั่งย้ายไฟล์สำเร็จก่อนเปิด", unchecked((int)0x80070020));
-                    }
-                }
-            }
-            if (entered)
-            {
-                TransferAdmission.Lease? lease = null;
-                try
-                {
-                    // Admission is only checked when the gate is taken, so a drain requested
-                    // afterwards is waited out here.
-                    await _updateDrain.WaitAsync(_cancellation.Token);
-                    await WaitUntilSyncAllowedAsync(_cancellation.Token);
-                    _pressure?.SampleIfDue();
-                    // Under normal pressure, foreground reads, clones and reverse pulls are
-                    // promoted to Foreground. Under any other pressure they keep their own kind
-                    // and queue with other background work.
-                    lease = await _transfers.EnterAsync(
-                        NormalPressure()
-                        && (foregroundRead || kind is TransferWorkKind.Clone or TransferWorkKind.ReversePull)
-                            ? TransferWorkKind.Foreground : kind,
-                        affectedPaths, _cancellation.Token);
-                    // The admitted callback runs only after a lease is held, so anything it
-                    // reports as started has really been given a slot.
-                    admitted();
-                    return await send();
-                }
-                finally
-                {
-                    lease?.Dispose();
-                    _operationGate.Release();
-                }
-            }
-            _operationGate.Release();
-            await Task.WhenAll(pending!).WaitAsync(_cancellation.Token);
-        }
-    }
+    private Task<T> OutsideNamespaceGateWithAdmissionAsync<T>(IEnumerable<string> paths,
+        TransferWorkKind kind, Action admitted, Func<Task<T>> send, bool foregroundRead = false) =>
+            RunNamespaceTransportAsync(paths, send, foregroundRead, kind, admitted);
 
     private TransferWorkKind UploadKind(string relative)
     {
@@ -608,7 +549,7 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
     private bool HasNoDeleteView(string path) =>
         !_deleteViews.ContainsKey(path);
 
-    internal static void SetMember(HashSet<string> set, string path, bool present)
+    internal static void RestoreSetMembership(HashSet<string> set, string path, bool present)
     {
         if (present)
             set.Add(path);
@@ -616,7 +557,7 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
             set.Remove(path);
     }
 
-    internal static void SetRevision(Dictionary<string, long> map, string path, bool present, long value)
+    internal static void RestoreMapValue(Dictionary<string, long> map, string path, bool present, long value)
     {
         if (present)
             map[path] = value;

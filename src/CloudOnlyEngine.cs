@@ -431,7 +431,7 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
         if (directory)
         {
             // A directory delete is skipped while the index still holds live entries beneath it.
-            if (_namespaceIndex!.HasLiveDescendant(relative))
+            if (_namespaceIndex?.HasLiveDescendant(relative) == true)
                 return true;
             lock (_stateGate)
                 if (_remoteFiles.Any(item => IsSameOrChild(item.Key, relative) && item.Value.Revision > entry.Revision)

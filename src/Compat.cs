@@ -1,5 +1,6 @@
 // Members and small types that net48 lacks and no served package supplies; each keeps the
 // behaviour the newer framework gives the code that calls it.
+using System.Diagnostics;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
@@ -28,6 +29,7 @@ internal static class CompatExtensions
     extension(Volatile)
     {
         public static T? Read<T>(in T? location) where T : class => Volatile.Read(ref Unsafe.AsRef(in location));
+        public static int Read(in int location) => Volatile.Read(ref Unsafe.AsRef(in location));
     }
 
     extension(HttpStatusCode)
@@ -56,6 +58,19 @@ internal static class CompatExtensions
         public static void ThrowIf(bool condition, object instance)
         {
             if (condition) throw new ObjectDisposedException(instance.GetType().FullName);
+        }
+    }
+
+    extension(Environment)
+    {
+        public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
+    }
+
+    extension(ArgumentNullException)
+    {
+        public static void ThrowIfNull(object? argument, string? paramName = null)
+        {
+            if (argument is null) throw new ArgumentNullException(paramName);
         }
     }
 
@@ -105,6 +120,77 @@ internal static class RandomAccess
             var read = stream.Read(array, 0, array.Length);
             array.AsSpan(0, read).CopyTo(buffer.Span);
             return Task.FromResult(read);
+        }
+    }
+}
+
+/// <summary>
+/// A binary min-heap with the members of .NET's PriorityQueue that the program uses.
+/// </summary>
+internal sealed class PriorityQueue<TElement, TPriority>(IComparer<TPriority>? comparer = null)
+{
+    private readonly List<(TElement Element, TPriority Priority)> _heap = [];
+    private readonly IComparer<TPriority> _comparer = comparer ?? Comparer<TPriority>.Default;
+
+    public PriorityQueue() : this(null) { }
+
+    public int Count => _heap.Count;
+
+    public IReadOnlyCollection<(TElement Element, TPriority Priority)> UnorderedItems => _heap.ToArray();
+
+    public void Enqueue(TElement element, TPriority priority)
+    {
+        _heap.Add((element, priority));
+        for (var i = _heap.Count - 1; i > 0;)
+        {
+            var parent = (i - 1) / 2;
+            if (_comparer.Compare(_heap[i].Priority, _heap[parent].Priority) >= 0) break;
+            (_heap[i], _heap[parent]) = (_heap[parent], _heap[i]);
+            i = parent;
+        }
+    }
+
+    public bool TryPeek(out TElement element, out TPriority priority)
+    {
+        if (_heap.Count == 0) { element = default!; priority = default!; return false; }
+        (element, priority) = _heap[0];
+        return true;
+    }
+
+    public bool TryDequeue(out TElement element, out TPriority priority)
+    {
+        if (!TryPeek(out element, out priority)) return false;
+        var last = _heap[^1];
+        _heap.RemoveAt(_heap.Count - 1);
+        if (_heap.Count > 0) { _heap[0] = last; SiftDown(0); }
+        return true;
+    }
+
+    public TElement Dequeue() => TryDequeue(out var element, out _) ? element : throw new InvalidOperationException("Queue empty.");
+
+    /// <summary>
+    /// Adds the element and removes the smallest one, which is the new element itself when it is
+    /// not larger than the head.
+    /// </summary>
+    public TElement EnqueueDequeue(TElement element, TPriority priority)
+    {
+        if (_heap.Count == 0 || _comparer.Compare(priority, _heap[0].Priority) <= 0) return element;
+        var head = _heap[0].Element;
+        _heap[0] = (element, priority);
+        SiftDown(0);
+        return head;
+    }
+
+    private void SiftDown(int i)
+    {
+        while (true)
+        {
+            var smallest = i;
+            foreach (var child in new[] { 2 * i + 1, 2 * i + 2 })
+                if (child < _heap.Count && _comparer.Compare(_heap[child].Priority, _heap[smallest].Priority) < 0) smallest = child;
+            if (smallest == i) return;
+            (_heap[i], _heap[smallest]) = (_heap[smallest], _heap[i]);
+            i = smallest;
         }
     }
 }

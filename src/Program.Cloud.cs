@@ -712,7 +712,7 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
         string relative,
         string kind,
         SyncQueuePhase phase,
-        bool expire,
+        bool expire = false,
         long? bytesTransferred = null,
         long? totalBytes = null)
     {

@@ -17,6 +17,12 @@ sealed class SyncState
 sealed class SyncEntryState
 {
     public long Revision { get; set; }
+    /// <summary>
+    /// Length and write time of the local file when it was last in step with the server, so a
+    /// later change is seen without reading the file; -1 when it is not known.
+    /// </summary>
+    public long Size { get; set; } = -1;
+    public long WrittenUtcTicks { get; set; }
 }
 
 /// <summary>

@@ -7,7 +7,7 @@ namespace CylaVel.Tests;
 /// <summary>
 /// Starts the server stand-in from stubs/Server on a free loopback port for one test class.
 /// </summary>
-public sealed class ServerStandIn : IDisposable
+public class ServerStandIn : IDisposable
 {
     private readonly Process _process;
     public string Origin { get; }

@@ -13,6 +13,7 @@ internal static class TestEnvironment
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("HOME", Root);
+        Environment.SetEnvironmentVariable("CYLAVEL_SYNC_POLL_SECONDS", "1");
     }
 
     public static void Isolate() { }

@@ -138,4 +138,27 @@ public class TransportTests(ServerStandIn server) : IClassFixture<ServerStandIn>
         var repeated = "{\"ok\":true," + raw.Substring(1);
         Assert.Throws<InvalidDataException>(() => PostgresChangeTransport.Parse(Encoding.UTF8.GetBytes(repeated), ChangeCursor.Beginning, null, 1000));
     }
+
+    [Fact]
+    public async Task TheUploadOutboxKeepsAPreparedUploadAndRefusesAReceiptForOtherBytes()
+    {
+        using var postgres = await PostgresAsync(server, "outbox-v2");
+        var folder = TestEnvironment.NewFolder();
+        var source = TempFile(Encoding.UTF8.GetBytes("prepared bytes"));
+        var prepared = await new UploadOutbox(folder).PrepareAsync(source, "outbox.txt", 0, default);
+        File.WriteAllText(source, "edited after prepare");
+        // A new outbox over the same folder still holds the intent and its own copy of the bytes.
+        var outbox = new UploadOutbox(folder);
+        var pending = Assert.Single(outbox.PendingPaths);
+        var reloaded = outbox.Find(pending)!;
+        Assert.Equal((prepared.Id, 14L), (reloaded.Id, reloaded.Size));
+        Assert.Equal(14, (await outbox.SendAsync(postgres, reloaded, default)).File!.Size);
+        outbox.Complete(reloaded);
+        Assert.Empty(new UploadOutbox(folder).PendingPaths);
+
+        var changed = await outbox.PrepareAsync(source, "outbox-2.txt", 0, default);
+        File.WriteAllText(Path.Combine(folder, changed.Id + ".payload"), "tampered payload");
+        await Assert.ThrowsAsync<IOException>(() => outbox.SendAsync(postgres, changed, default));
+        Assert.NotNull(outbox.Find("outbox-2.txt"));
+    }
 }

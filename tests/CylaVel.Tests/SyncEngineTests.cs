@@ -1,0 +1,103 @@
+using System.IO;
+using Xunit;
+
+namespace CylaVel.Tests;
+
+public sealed class SyncServer() : ServerStandIn("--storage-mode", "sync");
+
+/// <summary>
+/// The two-way sync folder against the server stand-in, one pass at a time.
+/// </summary>
+public class SyncEngineTests(SyncServer server) : IClassFixture<SyncServer>
+{
+    sealed class Folder : IDisposable
+    {
+        public required SyncEngine Engine;
+        public required string Root;
+        public required DeviceCredentials Credentials;
+        public SyncState State = new();
+        public string Full(string relative) => Path.Combine(Root, relative.Replace('/', Path.DirectorySeparatorChar));
+        public Task PassAsync() => Engine.PassAsync(default);
+        public void Dispose() => Engine.Dispose();
+    }
+
+    async Task<Folder> StartAsync(string name)
+    {
+        var credentials = await TransportTests.EnrollLegacyAsync(server, name);
+        credentials.SyncPath = Path.Combine(TestEnvironment.NewFolder(), "CylaVel");
+        var state = new SyncState();
+        var folder = new Folder { Engine = null!, Root = credentials.SyncPath, Credentials = credentials, State = state };
+        folder.Engine = new SyncEngine(credentials, AgentConnection.CreateApi(credentials), TestEnvironment.NewFolder(), () => folder.State, saved => folder.State = saved);
+        await folder.PassAsync();
+        return folder;
+    }
+
+    [Fact]
+    public async Task LocalFilesFoldersRenamesAndDeletesReachTheServer()
+    {
+        using var folder = await StartAsync("sync-up");
+        Directory.CreateDirectory(folder.Full("reports"));
+        File.WriteAllText(folder.Full("reports/q1.txt"), "first quarter");
+        await folder.PassAsync();
+        var state = await server.StateAsync();
+        Assert.Contains("\"path\":\"reports\"", state);
+        Assert.Contains("\"path\":\"reports/q1.txt\"", state);
+
+        File.Move(folder.Full("reports/q1.txt"), folder.Full("reports/quarter1.txt"));
+        await folder.PassAsync();
+        state = await server.StateAsync();
+        Assert.Contains("\"path\":\"reports/quarter1.txt\"", state);
+        Assert.DoesNotContain("reports/q1.txt", state);
+
+        File.Delete(folder.Full("reports/quarter1.txt"));
+        await folder.PassAsync();
+        Assert.DoesNotContain("quarter1.txt", await server.StateAsync());
+        Assert.True(folder.Engine.CanSwitchStorageMode);
+    }
+
+    [Fact]
+    public async Task ServerFilesFoldersAndDeletesArriveInTheFolder()
+    {
+        using var folder = await StartAsync("sync-down");
+        await server.AdminAsync("mkdir?path=inbox");
+        await server.AdminAsync("put?path=inbox/memo.txt", new StringContent("from the office"));
+        await folder.PassAsync();
+        Assert.Equal("from the office", File.ReadAllText(folder.Full("inbox/memo.txt")));
+
+        await server.AdminAsync("delete?path=inbox");
+        await folder.PassAsync();
+        Assert.False(File.Exists(folder.Full("inbox/memo.txt")));
+        Assert.False(Directory.Exists(folder.Full("inbox")));
+        Assert.Contains(folder.Engine.GetAllQueueSnapshots().Values, row => row.Kind == "receive-delete");
+    }
+
+    [Fact]
+    public async Task AFolderOfAnotherDeviceIsRefused()
+    {
+        using var folder = await StartAsync("sync-guard");
+        var other = await TransportTests.EnrollLegacyAsync(server, "sync-guard-other");
+        other.SyncPath = folder.Root;
+        // The state of this folder names the first device; a second device may not take it over.
+        Assert.Throws<SyncRootUnavailableException>(() => new SyncRootGuard(other, folder.State, _ => { }));
+    }
+
+    [Fact]
+    public async Task TheModeSwitchStopsTheWorkerAndTheCleanupCountsTheOldCopies()
+    {
+        using var folder = await StartAsync("sync-switch");
+        File.WriteAllText(folder.Full("same.txt"), "on the server");
+        File.WriteAllText(folder.Full("edited.txt"), "original");
+        await folder.PassAsync();
+        File.WriteAllText(folder.Full("edited.txt"), "changed after the last pass");
+        folder.Engine.Start();
+        Assert.True(await folder.Engine.PrepareForStorageModeSwitchAsync(default));
+        Assert.True(folder.Engine.WorkerStopped);
+
+        using var api = new ApiClient(server.Origin, folder.Credentials.Token);
+        var cleanup = new LegacySyncCleanup(folder.Credentials, api, () => folder.State, saved => folder.State = saved, TestEnvironment.NewFolder(), false);
+        var result = await cleanup.RunAsync(default);
+        Assert.Equal((1, 1, false), (result.Deleted, result.Retained, result.Retry));
+        Assert.False(File.Exists(folder.Full("same.txt")));
+        Assert.True(File.Exists(folder.Full("edited.txt")));
+    }
+}
