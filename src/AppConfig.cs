@@ -16,6 +16,12 @@ internal static class AppConfig
     public const long DefaultQuotaBytes = 214_748_364_800;
     public const int PollSeconds = 3;
     public static string Version => RuntimeExecutableIdentity.RunningVersion;
+    /// <summary>
+    /// Where new devices enrol; the EnrollmentOrigin setting of CylaVel.exe.config can name
+    /// another server.
+    /// </summary>
+    public static string EnrollmentOrigin =>
+        System.Configuration.ConfigurationManager.AppSettings["EnrollmentOrigin"] ?? "https://drive-service.example";
     public static string SyncPath => LocalSyncPath.Select(null);
 }
 

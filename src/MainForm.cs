@@ -357,9 +357,9 @@ sealed class MainForm : Form {
        {
          SetStatus("กำลังทำคำขอเชื่อมต่อเดิมต่อ…",true);
          var recoveryStore=new PendingTeamSetupStore(SecretStore.DirectoryPath);
-         using var registration=new TeamEnrollmentProtocol("https://drive-service.example");
+         using var registration=new TeamEnrollmentProtocol(AppConfig.EnrollmentOrigin);
          var recovered=await TeamSetupRecovery.ResumeAsync(
-               recoveryStore,"https://drive-service.example",
+               recoveryStore,AppConfig.EnrollmentOrigin,
                SecretStore.ReadSetupCredentials,
                credentials=>SecretStore.SaveInitialCredentials(credentials),
                path=>TeamSetupRecovery.AssertFreshLocalState(SecretStore.DirectoryPath,path),
@@ -539,23 +539,23 @@ sealed class MainForm : Form {
        stage="เชื่อมต่อเซิร์ฟเวอร์ไม่ได้: ";
        if(usesEnrollmentCode)
        {
-         using var discovery=new EnrollmentRouteProbe("https://drive-service.example");
+         using var discovery=new EnrollmentRouteProbe(AppConfig.EnrollmentOrigin);
          // Codes routed to PostgreSQL are stored as a pending setup and finished by the startup
          // recovery path, which can resume after a crash.
          if(await discovery.ResolveAsync(code,CancellationToken.None)==EnrollmentControlPlane.Postgres)
          {
            TeamSetupRecovery.AssertFreshLocalState(SecretStore.DirectoryPath,syncPath);
-           new PendingTeamSetupStore(SecretStore.DirectoryPath).Begin("https://drive-service.example",name,code,syncPath);
+           new PendingTeamSetupStore(SecretStore.DirectoryPath).Begin(AppConfig.EnrollmentOrigin,name,code,syncPath);
            LoadExistingDevice();return;
          }
        }
-       using var api=new ApiClient("https://drive-service.example");
+       using var api=new ApiClient(AppConfig.EnrollmentOrigin);
        var enrollment=await api.EnrollAsync(code,name,CancellationToken.None);
        if(!enrollment.Ok){
          var message=enrollment.Error switch{"duplicate_device_name"=>"ชื่อเครื่องนี้ถูกใช้แล้ว","invalid_or_expired_code"=>"รหัสไม่ถูกต้องหรือหมดอายุแล้ว","enrollment_rate_limited"=>"ลองรหัสหลายครั้งเกินไป กรุณารอ 15 นาที",_=>"เชื่อมต่อไม่สำเร็จ กรุณาตรวจสอบรหัส"};
          SetStatus(message,false);return;}
        if(enrollment.ControlPlane is not ("legacy" or "postgres"))throw new InvalidDataException("เซิร์ฟเวอร์ส่งรูปแบบการเชื่อมต่อที่ไม่รู้จัก");
-       _credentials=new(){DeviceId=enrollment.DeviceId,DeviceName=name,Token=enrollment.DeviceToken,ServerBaseUrl="https://drive-service.example",SyncPath=syncPath,ControlPlane=enrollment.ControlPlane,DriveId=enrollment.DriveId};
+       _credentials=new(){DeviceId=enrollment.DeviceId,DeviceName=name,Token=enrollment.DeviceToken,ServerBaseUrl=AppConfig.EnrollmentOrigin,SyncPath=syncPath,ControlPlane=enrollment.ControlPlane,DriveId=enrollment.DriveId};
        stage="บันทึกการเชื่อมต่อในเครื่องไม่สำเร็จ: ";
        // Credentials are saved before the first heartbeat, so a failure below can still resume the
        // same device through LoadExistingDevice.

@@ -26,7 +26,7 @@ internal sealed class SyncEngine : ISyncActivitySource
     private readonly Action<SyncState> _saveState;
     private readonly object _gate = new();
     private readonly Dictionary<string, SyncQueueSnapshot> _queue = new(StringComparer.OrdinalIgnoreCase);
-    private readonly CancellationTokenSource _stop = new();
+    private CancellationTokenSource _stop = new();
     private SyncState _state;
     private Task? _worker;
     private int _passing;
@@ -81,14 +81,19 @@ internal sealed class SyncEngine : ISyncActivitySource
         && _directories.Pending.Length == 0 && _deletions.Pending.Length == 0;
 
     /// <summary>
-    /// Stops the worker after its current pass; the switch may go ahead when nothing is pending.
+    /// Stops the worker after its current pass; the switch may go ahead when nothing is pending,
+    /// otherwise the worker starts again.
     /// </summary>
     public async Task<bool> PrepareForStorageModeSwitchAsync(CancellationToken cancellationToken)
     {
-        if (!CanSwitchStorageMode) return false;
+        var worker = _worker;
         _stop.Cancel();
-        if (_worker is { } worker) await worker.WaitAsync(cancellationToken).ContinueWith(_ => { }, TaskScheduler.Default);
-        return CanSwitchStorageMode;
+        if (worker is not null) await worker.WaitAsync(cancellationToken).ContinueWith(_ => { }, TaskScheduler.Default);
+        if (CanSwitchStorageMode) return true;
+        _stop = new CancellationTokenSource();
+        _worker = null;
+        if (worker is not null) Start();
+        return false;
     }
 
     public void Start() => _worker ??= Task.Run(RunAsync);

@@ -166,4 +166,25 @@ internal sealed class UpdateRollbackReport
     public long InstalledSize { get; set; }
     public string InstalledVersion { get; set; } = "";
     public bool Restored { get; set; }
+
+    /// <summary>
+    /// Null when the installed program cannot be read; the report is then sent without it.
+    /// </summary>
+    public static UpdateRollbackReport? TryCreate(string installed, UpdateApplyJournal? journal, string commandId, string targetVersion,
+        string expectedHash, long previousLength)
+    {
+        try
+        {
+            using var lease = new UpdateFileLease(installed);
+            var hash = lease.Hash();
+            return new UpdateRollbackReport
+            {
+                CommandId = commandId, TargetVersion = targetVersion, ExpectedSha256 = expectedHash.ToLowerInvariant(),
+                InstalledSha256 = hash, InstalledSize = lease.Length,
+                InstalledVersion = FileVersionInfo.GetVersionInfo(installed).ProductVersion ?? "",
+                Restored = journal?.Phase == "rolled_back" || !hash.Equals(expectedHash, StringComparison.OrdinalIgnoreCase) && lease.Length == previousLength
+            };
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException) { return null; }
+    }
 }

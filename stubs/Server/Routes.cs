@@ -328,6 +328,37 @@ static class Routes
             await Json(new JsonObject { ["ok"] = true }).ExecuteAsync(context);
         });
 
+        // Team enrolment: which route a code takes, and the registration of a pending setup.
+        app.MapPost(V2 + "enrollment_route.php", async context =>
+        {
+            var code = Text(await Body(context), "code") ?? "";
+            await Json(new JsonObject { ["ok"] = true, ["control_plane"] = code == state.Options.TeamCode ? "postgres" : "legacy" }).ExecuteAsync(context);
+        });
+        app.MapPost(V2 + "team_enroll.php", async context =>
+        {
+            var body = await Body(context);
+            var request = Text(body, "request_id") ?? "";
+            var secret = Text(body, "secret") ?? "";
+            JsonObject reply;
+            lock (state.Gate)
+            {
+                if (!Hex(request, 32) || !Hex(secret, 64)) reply = Drive.Error("invalid_request");
+                else if (state.TeamRequests.TryGetValue(request, out var done)) reply = (JsonObject)done.DeepClone();
+                else if (Text(body, "code") != state.Options.TeamCode)
+                    reply = new JsonObject { ["ok"] = false, ["setup_protocol"] = 2, ["request_id"] = request, ["error"] = "invalid_or_expired_code" };
+                else
+                {
+                    // The client's own secret becomes the device's bearer token.
+                    var device = state.NewDevice((Text(body, "device_name") ?? "").Trim(), "postgres", token: secret);
+                    reply = state.TeamRequests[request] = new JsonObject
+                    {
+                        ["ok"] = true, ["setup_protocol"] = 2, ["request_id"] = request, ["device_id"] = device.Id, ["drive_id"] = device.DriveId
+                    };
+                }
+            }
+            await Json(reply).ExecuteAsync(context);
+        });
+
         // The move of a legacy device to the v2 control plane.
         app.MapPost(Legacy + "session_bridge.php", async context =>
         {

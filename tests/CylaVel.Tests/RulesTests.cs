@@ -60,11 +60,11 @@ public class LocalSyncPathTests
     [Fact]
     public void PrefersDThenCAndThrowsWithoutEither()
     {
-        Assert.Equal(Path.Combine(@"D:\", "CylaVel"), LocalSyncPath.Select(_ => true));
-        Assert.Equal(Path.Combine(@"C:\", "CylaVel"), LocalSyncPath.Select(root => root == @"C:\"));
+        Assert.Equal(LocalSyncPath.Drive(@"D:\CylaVel"), LocalSyncPath.Select(_ => true));
+        Assert.Equal(LocalSyncPath.Drive(@"C:\CylaVel"), LocalSyncPath.Select(root => root == LocalSyncPath.Drive(@"C:\")));
         Assert.Throws<DirectoryNotFoundException>(() => LocalSyncPath.Select(_ => false));
-        Assert.True(LocalSyncPath.IsManagedRoot(@"c:\cylavel"));
-        Assert.False(LocalSyncPath.IsManagedRoot(@"E:\CylaVel"));
+        Assert.True(LocalSyncPath.IsManagedRoot(LocalSyncPath.Drive(@"C:\CylaVel").ToUpperInvariant()));
+        Assert.False(LocalSyncPath.IsManagedRoot(LocalSyncPath.Drive(@"E:\CylaVel")));
     }
 }
 

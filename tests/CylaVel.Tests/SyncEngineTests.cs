@@ -88,10 +88,11 @@ public class SyncEngineTests(SyncServer server) : IClassFixture<SyncServer>
         File.WriteAllText(folder.Full("same.txt"), "on the server");
         File.WriteAllText(folder.Full("edited.txt"), "original");
         await folder.PassAsync();
-        File.WriteAllText(folder.Full("edited.txt"), "changed after the last pass");
         folder.Engine.Start();
         Assert.True(await folder.Engine.PrepareForStorageModeSwitchAsync(default));
         Assert.True(folder.Engine.WorkerStopped);
+        // An edit of the old copy after the switch has not reached the server, so it stays.
+        File.WriteAllText(folder.Full("edited.txt"), "changed after the switch");
 
         using var api = new ApiClient(server.Origin, folder.Credentials.Token);
         var cleanup = new LegacySyncCleanup(folder.Credentials, api, () => folder.State, saved => folder.State = saved, TestEnvironment.NewFolder(), false);

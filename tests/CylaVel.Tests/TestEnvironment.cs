@@ -14,6 +14,7 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("CYLAVEL_SYNC_POLL_SECONDS", "1");
+        Environment.SetEnvironmentVariable("CYLAVEL_DRIVES", Path.Combine(Root, "drives"));
     }
 
     public static void Isolate() { }
