@@ -95,4 +95,44 @@ public class DriveTests(ServerStandIn server) : IClassFixture<ServerStandIn>
         Assert.Equal(NtStatus.Success, drive.GetDiskFreeSpace(out var free, out var total, out _, new MockDokanFileInfo()));
         Assert.Equal((600L, 1000L), (free, total));
     }
+
+    static string JDrive(params string[] arguments)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jdrive"), string.Join(" ", arguments.Select(a => "\"" + a + "\"")))
+        { UseShellExecute = false, RedirectStandardOutput = true };
+        using var process = System.Diagnostics.Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, output);
+        return output;
+    }
+
+    [Fact]
+    public async Task DriveMountMountsJThroughTheDriverStandIn()
+    {
+        var (engine, _) = await MountAsync("drive-mount");
+        using var running = engine;
+        try
+        {
+            Assert.True(DriveMount.EnsureMounted(out var error, null, engine.CachePath, engine), error);
+            Assert.True(DriveMount.IsMounted && DriveMount.ProbeAccessible());
+            DriveMount.UpdateQuota(5000, 1000);
+            Assert.Contains("total 5000 free 4000", JDrive("df"));
+            var local = Path.Combine(TestEnvironment.NewFolder(), "plan.txt");
+            File.WriteAllText(local, "through the driver");
+            JDrive("put", local, "/plan.txt");
+            await UntilServer(state => state.Contains("\"path\":\"plan.txt\""), "the upload");
+            Assert.Contains("plan.txt", JDrive("ls", "/"));
+            var copy = Path.Combine(TestEnvironment.NewFolder(), "copy.txt");
+            JDrive("get", "/plan.txt", copy);
+            Assert.Equal("through the driver", File.ReadAllText(copy));
+            JDrive("mkdir", "/folder");
+            JDrive("mv", "/plan.txt", "/folder/plan.txt");
+            await UntilServer(state => state.Contains("\"path\":\"folder/plan.txt\""), "the move");
+            JDrive("rm", "/folder/plan.txt");
+            await UntilServer(state => !state.Contains("plan.txt"), "the delete");
+        }
+        finally { DriveMount.Dispose(); }
+        Assert.False(DriveMount.IsMounted);
+    }
 }

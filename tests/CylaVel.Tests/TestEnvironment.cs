@@ -15,6 +15,7 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("CYLAVEL_SYNC_POLL_SECONDS", "1");
         Environment.SetEnvironmentVariable("CYLAVEL_DRIVES", Path.Combine(Root, "drives"));
+        Environment.SetEnvironmentVariable("JDRIVE_SOCKET", Path.Combine(Root, "jdrive.sock"));
     }
 
     public static void Isolate() { }
