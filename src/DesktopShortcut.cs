@@ -35,7 +35,7 @@ internal static class DesktopShortcut
         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         Directory.CreateDirectory(desktop);
         var icon = EnsureIcon();
-        var shellType = Type.GetTypeFromProgID("WScript.Shell")
+        var shellType = (Environment.OSVersion.Platform == PlatformID.Win32NT ? Type.GetTypeFromProgID("WScript.Shell") : Type.GetType("CylaVel.Stubs.WScriptShell"))
             ?? throw new InvalidOperationException("Windows ไม่สามารถสร้างชอร์ตคัตได้");
         var shell = Activator.CreateInstance(shellType)!;
         object? link = null;
@@ -55,8 +55,8 @@ internal static class DesktopShortcut
         {
             // Both COM objects are released in finally so the shell object is freed even when
             // creating or saving the link throws.
-            if (link != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+            if (link != null && System.Runtime.InteropServices.Marshal.IsComObject(link)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(shell)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
         }
 
         var legacy = Path.Combine(desktop, "Veltemex Cloud2You.url");
