@@ -58,8 +58,20 @@ internal static class NativeFileIdentity
     private static extern SafeFileHandle CreateFileW(string name, uint access, uint share, IntPtr security, uint disposition, uint flags, IntPtr template);
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GetFileInformationByHandle(SafeFileHandle handle, out ByHandleFileInformation information);
+    /// <summary>
+    /// Where a symbolic link points, outside Windows; null when it is not a link.
+    /// </summary>
+    public static string? LinkTarget(string path)
+    {
+        var buffer = new byte[4096];
+        var length = readlink(path, buffer, (IntPtr)buffer.Length).ToInt64();
+        return length <= 0 ? null : System.Text.Encoding.UTF8.GetString(buffer, 0, (int)length);
+    }
+
     [DllImport("libc", SetLastError = true)]
     private static extern int stat(string path, byte[] buffer);
+    [DllImport("libc", SetLastError = true)]
+    private static extern IntPtr readlink(string path, byte[] buffer, IntPtr size);
 }
 
 /// <summary>

@@ -22,7 +22,7 @@ internal static class InstallerBootstrap
 
     public static bool EnsureInstalled(string[] args)
     {
-        var current = Path.GetFullPath(Environment.ProcessPath ?? Application.ExecutablePath);
+        var current = Path.GetFullPath(Application.ExecutablePath);
         var installed = Path.GetFullPath(InstalledExecutable);
 
         if (RecoveryBootstrap.IsHelper(args))
@@ -204,7 +204,7 @@ internal static class InstallerBootstrap
                     try
                     {
                         using (process)
-                            return string.Equals(process.MainModule?.FileName, installed,
+                            return string.Equals(RuntimeExecutableIdentity.ExecutableOf(process), installed,
                                 StringComparison.OrdinalIgnoreCase);
                     }
                     catch
@@ -410,7 +410,7 @@ internal static class InstallerBootstrap
                 if (process.Id == currentId) continue;
                 try
                 {
-                    if (!string.Equals(process.MainModule?.FileName, installedExecutable,
+                    if (!string.Equals(RuntimeExecutableIdentity.ExecutableOf(process), installedExecutable,
                         StringComparison.OrdinalIgnoreCase))
                         continue;
                     // This IOException is not caught by the filter below, so it aborts the install

@@ -159,7 +159,7 @@ internal static class RecoveryBootstrap
             // Matching the start ticks and the main module path rejects an unrelated process that
             // has reused the parent's id.
             if (process.StartTime.ToUniversalTime().Ticks != ticks
-                || !string.Equals(process.MainModule?.FileName, installed, StringComparison.OrdinalIgnoreCase))
+                || !string.Equals(RuntimeExecutableIdentity.ExecutableOf(process), installed, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Recovery parent identity changed");
             // Timing out throws before recovery runs, so the installed files stay unchanged.
             if (!process.WaitForExit((int)limit.TotalMilliseconds)) throw new IOException("Recovery parent is still running; no files changed");

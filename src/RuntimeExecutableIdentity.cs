@@ -45,6 +45,21 @@ internal sealed class RuntimeExecutableIdentity
     }
 
     /// <summary>
+    /// The program a process runs: its main module on Windows; under Mono, where every program's
+    /// main module is mono itself, the assembly named on its command line.
+    /// </summary>
+    internal static string? ExecutableOf(Process process)
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) return process.MainModule?.FileName;
+        var arguments = File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0');
+        var program = System.IO.Path.GetFileName(arguments[0]).StartsWith("mono", StringComparison.Ordinal)
+            ? arguments.Skip(1).FirstOrDefault(argument => argument.Length > 0 && !argument.StartsWith("-", StringComparison.Ordinal))
+            : arguments[0];
+        return program is null ? null
+            : System.IO.Path.GetFullPath(System.IO.Path.Combine(NativeFileIdentity.LinkTarget("/proc/" + process.Id + "/cwd") ?? "/", program));
+    }
+
+    /// <summary>
     /// This class is compiled into CylaVel.exe, so its assembly's file is the executable.
     /// </summary>
     private static string ExecutablePath() => typeof(RuntimeExecutableIdentity).Assembly.Location;

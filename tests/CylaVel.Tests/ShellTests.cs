@@ -1,0 +1,57 @@
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Text.Json;
+using Xunit;
+
+namespace CylaVel.Tests;
+
+public class ShellTests
+{
+    [Fact]
+    public void OverlayStateListsEachLivePathWithItsPhase()
+    {
+        TestEnvironment.Isolate();
+        var snapshots = new Dictionary<string, SyncQueueSnapshot>
+        {
+            ["docs/a.txt"] = new() { RelativePath = "docs/a.txt", Phase = SyncQueuePhase.Syncing },
+            ["docs/b.txt"] = new() { RelativePath = "docs/b.txt", Phase = SyncQueuePhase.Failed },
+            ["old.txt"] = new() { RelativePath = "old.txt", Phase = SyncQueuePhase.Done, ExpireAtUtc = DateTime.UtcNow.AddSeconds(-1) }
+        };
+        Assert.True(ShellOverlayState.Publish(snapshots));
+        using var document = JsonDocument.Parse(File.ReadAllText(ShellOverlayState.StatePath));
+        var paths = document.RootElement.GetProperty("Paths");
+        Assert.Equal(("Syncing", "Failed"), (paths.GetProperty("docs/a.txt").GetString(), paths.GetProperty("docs/b.txt").GetString()));
+        Assert.False(paths.TryGetProperty("old.txt", out _));
+        ShellOverlayState.RefreshTheme();
+        Assert.Contains("\"Theme\"", File.ReadAllText(ShellOverlayState.StatePath));
+    }
+
+    [Fact]
+    public void InstallIsRefusedWhileTheInstalledCopyRuns()
+    {
+        TestEnvironment.Isolate();
+        var installed = InstallerBootstrap.InstalledExecutable;
+        Directory.CreateDirectory(Path.GetDirectoryName(installed)!);
+        // Any program at the installed path stands for the running installed copy.
+        File.Copy(Directory.GetFiles("/usr/lib/mono/4.5", "csharp.exe").Single(), installed, true);
+        using var running = Process.Start(new ProcessStartInfo("mono", "\"" + installed + "\"") { UseShellExecute = false, RedirectStandardInput = true })!;
+        try
+        {
+            Thread.Sleep(1000);
+            var stop = typeof(InstallerBootstrap).GetMethod("StopInstalledInstance", BindingFlags.NonPublic | BindingFlags.Static)!;
+            var refused = Assert.IsType<IOException>(Assert.Throws<TargetInvocationException>(() => stop.Invoke(null, [installed])).InnerException);
+            Assert.Contains("Veltemex รุ่นเดิมยังทำงานอยู่", refused.Message);
+        }
+        finally { running.Kill(); }
+    }
+
+    [Fact]
+    public void TheRunValueIsNotWrittenForACopyOutsideTheInstallFolder()
+    {
+        TestEnvironment.Isolate();
+        typeof(MainForm).GetMethod("ConfigureAutoStart", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, []);
+        using var run = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+        Assert.Null(run?.GetValue("CylaVel"));
+    }
+}
