@@ -18,7 +18,9 @@ internal static class DriveMount
     private static DokanInstance? _instance;
     private static string? _mountedPath;
 
-    public static string OpenPath => AppConfig.CloudDriveRoot;
+    // Off Windows the stand-in driver mounts no folder a browser can list, so the drive opens on
+    // the folder it mirrors.
+    public static string OpenPath { get { lock (Gate) return Path.DirectorySeparatorChar == '\\' ? AppConfig.CloudDriveRoot : _mountedPath ?? AppConfig.CloudDriveRoot; } }
 
     public static bool IsMounted { get { lock (Gate) return _instance is { IsDisposed: false } instance && instance.IsFileSystemRunning(); } }
 
