@@ -256,7 +256,7 @@ internal static class InstallerBootstrap
             using var parent = Process.GetProcessById(processId);
             // If the parent has not exited within 30 seconds, this throws and the update is
             // abandoned before any running instance is stopped or any file is replaced.
-            if (!parent.WaitForExit(30_000))
+            if (!RuntimeExecutableIdentity.WaitForExitOf(parent, 30_000))
                 throw new IOException("โปรแกรมเดิมยังปิดไม่เสร็จ เลื่อนการอัปเดตเพื่อรักษางานที่เปิดอยู่");
         }
         catch (ArgumentException)

@@ -162,7 +162,7 @@ internal static class RecoveryBootstrap
                 || !string.Equals(RuntimeExecutableIdentity.ExecutableOf(process), installed, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Recovery parent identity changed");
             // Timing out throws before recovery runs, so the installed files stay unchanged.
-            if (!process.WaitForExit((int)limit.TotalMilliseconds)) throw new IOException("Recovery parent is still running; no files changed");
+            if (!RuntimeExecutableIdentity.WaitForExitOf(process, (int)limit.TotalMilliseconds)) throw new IOException("Recovery parent is still running; no files changed");
         }
     }
 

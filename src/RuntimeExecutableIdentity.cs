@@ -60,6 +60,21 @@ internal sealed class RuntimeExecutableIdentity
     }
 
     /// <summary>
+    /// Waits for another process to exit. Mono's WaitForExit answers at once for a process that
+    /// is not its own child, so there its /proc entry is watched instead.
+    /// </summary>
+    internal static bool WaitForExitOf(Process process, int milliseconds)
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) return process.WaitForExit(milliseconds);
+        for (var waited = 0; Directory.Exists("/proc/" + process.Id); waited += 100)
+        {
+            if (waited >= milliseconds) return false;
+            Thread.Sleep(100);
+        }
+        return true;
+    }
+
+    /// <summary>
     /// This class is compiled into CylaVel.exe, so its assembly's file is the executable.
     /// </summary>
     private static string ExecutablePath() => typeof(RuntimeExecutableIdentity).Assembly.Location;
