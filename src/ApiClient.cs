@@ -254,19 +254,7 @@ internal sealed class ApiClient:IAgentApi {
         ThrowIfDenied(response);
         if(!response.IsSuccessStatusCode)
             throw new HttpRequestException("Control request failed",null).WithStatus(response.StatusCode);
-        if(response.Content.Headers.ContentLength>limit)throw new InvalidDataException("Control response too large");
-        using Stream input=await response.Content.ReadAsStreamAsync(cancellationToken);
-        using MemoryStream output=new();
-        byte[] buffer=new byte[16*1024];int count;
-        while((count=await input.ReadAsync(buffer,cancellationToken))!=0) {
-            if(output.Length+count>limit)throw new InvalidDataException("Control response too large");
-            output.Write(buffer,0,count);
-        }
-        using JsonDocument document=JsonDocument.Parse(output.ToArray());
-        SyncStateStorage.RejectDuplicateProperties(document.RootElement);
-        if(document.RootElement.ValueKind!=JsonValueKind.Object)
-            throw new InvalidDataException("Control response is not an object");
-        return document.RootElement.GetRawText();
+        return await PostgresAgentApi.ReadControlObjectAsync(response,limit,cancellationToken);
     }
     public void Dispose() { lock(_gate)_windows?.Clear();_control.Dispose();_data.Dispose(); }
 }

@@ -348,11 +348,19 @@ internal sealed class PostgresAgentApi:IAgentApi,IDisposable,IOrderedNamespaceRe
             throw new ControlDeviceAccessException(response.StatusCode);
         }
         response.EnsureSuccessStatusCode();
+        return await ReadControlObjectAsync(response,limit,deadline.Token);
+    }
+
+    /// <summary>
+    /// Reads a control reply of at most limit bytes that must be one JSON object without
+    /// repeated property names; the legacy ApiClient reads its replies the same way.
+    /// </summary>
+    internal static async Task<string> ReadControlObjectAsync(HttpResponseMessage response,int limit,CancellationToken cancellationToken) {
         if(response.Content.Headers.ContentLength>limit)throw new InvalidDataException("Control response too large");
-        using Stream input=await response.Content.ReadAsStreamAsync(deadline.Token);
+        using Stream input=await response.Content.ReadAsStreamAsync(cancellationToken);
         using MemoryStream output=new();
         byte[] buffer=new byte[16*1024];int count;
-        while((count=await input.ReadAsync(buffer,deadline.Token))!=0) {
+        while((count=await input.ReadAsync(buffer,cancellationToken))!=0) {
             if(output.Length+count>limit)throw new InvalidDataException("Control response too large");
             output.Write(buffer,0,count);
         }
