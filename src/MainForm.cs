@@ -78,7 +78,7 @@ sealed class MainForm : Form {
      _description=new(){Text="กรอกรหัสและชื่อเครื่อง ระบบจะจัดการส่วนที่เหลือให้",AutoSize=true,ForeColor=Color.FromArgb(96,113,137)};
      _successGraphic=new(){Size=new Size(126,126),Visible=false};
      Text="Veltemex Cloud2You · รุ่น "+AppConfig.Version;
-     ClientSize=new(500,600);MinimumSize=new Size(480,580);StartPosition=FormStartPosition.CenterScreen;BackColor=Color.FromArgb(246,249,253);
+     ClientSize=new(500,648);MinimumSize=new Size(480,580);StartPosition=FormStartPosition.CenterScreen;BackColor=Color.FromArgb(246,249,253);
 
      // A visible form would briefly steal focus during login, so an
      // automatic start with saved, connected credentials stays invisible.

@@ -331,8 +331,11 @@ static class Routes
         // Team enrolment: which route a code takes, and the registration of a pending setup.
         app.MapPost(V2 + "enrollment_route.php", async context =>
         {
+            // The route follows the code's shape (digits of the team code's length), not its
+            // validity: a mistyped team code reaches team enrolment and is rejected there.
             var code = Text(await Body(context), "code") ?? "";
-            await Json(new JsonObject { ["ok"] = true, ["control_plane"] = code == state.Options.TeamCode ? "postgres" : "legacy" }).ExecuteAsync(context);
+            var team = code.Length == state.Options.TeamCode.Length && code.All(char.IsAsciiDigit);
+            await Json(new JsonObject { ["ok"] = true, ["control_plane"] = team ? "postgres" : "legacy" }).ExecuteAsync(context);
         });
         app.MapPost(V2 + "team_enroll.php", async context =>
         {
