@@ -92,7 +92,8 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
 
     /// <summary>
     /// Nothing is waiting to reach the server and nothing is open or in flight, so another engine
-    /// can take over the drive.
+    /// can take over the drive. The gate may be held by the switch's own drain, after which the
+    /// window checks this again.
     /// </summary>
     public bool CanSwitchStorageMode
     {
@@ -101,7 +102,8 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
             lock (_stateGate)
                 return Volatile.Read(ref _disposed) == 0 && _dirty.Count == 0 && _pendingDeletes.Count == 0 && _cacheCleanup.Count == 0
                     && _metadata.Count == 0 && _openHandles.Count == 0 && _networkOperations.Count == 0 && _localMove is null
-                    && _uploads.PendingPaths.Count == 0 && _deletions.Pending.Length == 0 && _operationGate.CurrentCount == 1;
+                    && _uploads.PendingPaths.Count == 0 && _deletions.Pending.Length == 0
+                    && (_operationGate.CurrentCount == 1 || Volatile.Read(ref _updateOwnsOperationGate) == 1);
         }
     }
 

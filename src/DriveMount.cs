@@ -39,8 +39,8 @@ internal static class DriveMount
     }
 
     /// <summary>
-    /// Mounts mountPath as J: with the engine's hooks, or keeps the mount that is already there
-    /// for the same folder.
+    /// Mounts mountPath as J: with the engine's hooks (a plain mirror without), or keeps the mount
+    /// that is already there for the same folder.
     /// </summary>
     public static bool EnsureMounted(out string error, ILogger? logger, string mountPath, IMirrorHooks? hooks)
     {
@@ -51,11 +51,10 @@ internal static class DriveMount
                 && string.Equals(_mountedPath, mountPath, StringComparison.OrdinalIgnoreCase))
                 return true;
             DisposeLocked();
-            if (hooks is null) { error = "ไม่พบส่วนควบคุมไดรฟ์ของโหมดนี้"; return false; }
             try
             {
                 Directory.CreateDirectory(mountPath);
-                var mirror = new Mirror(mountPath, hooks, Transition,
+                var mirror = new Mirror(mountPath, hooks ?? PlainMirrorHooks.Instance, Transition,
                     () => Capacity.Ready ? Capacity.Read() : (AppConfig.DefaultQuotaBytes, AppConfig.DefaultQuotaBytes), AppConfig.BrandName);
                 _dokan = new Dokan(logger ?? new NullLogger());
                 _instance = new DokanInstanceBuilder(_dokan)

@@ -344,3 +344,30 @@ internal sealed class Mirror(string root, IMirrorHooks hooks, CylaVel.MountTrans
         return DokanResult.NotImplemented;
     }
 }
+
+/// <summary>
+/// The hooks of a drive no engine watches through them (the two-way sync folder, which its
+/// engine scans itself): every action runs as asked, nothing is hidden and nothing is reported.
+/// </summary>
+internal sealed class PlainMirrorHooks : IMirrorHooks
+{
+    public static readonly PlainMirrorHooks Instance = new();
+    public void PrepareFile(string relativePath, string cachePath, bool preserveExistingContent) { }
+    public void FileOpened(string relativePath, string cachePath, bool created, bool writable) { }
+    public void FileChanged(string relativePath, string cachePath) { }
+    public void FileClosed(string relativePath, string cachePath) { }
+    public void DirectoryCreated(string relativePath, string cachePath) { }
+    public void EntryDeleted(string relativePath, bool isDirectory) { }
+    public void EntryMoved(string oldRelativePath, string newRelativePath, bool isDirectory, bool replace) { }
+    public bool IsEntryHidden(string relativePath) => false;
+    public bool CanAccessDrive => true;
+    public void NotifyEntryChanged(string relativePath) { }
+    public long VisibleFileLength(string relativePath, long localLength) => localLength;
+    public Stream OpenDataFile(string relativePath, string cachePath, bool preserveExistingContent, bool created, bool writable, Func<FileStream> open) => open();
+    public FileStream OpenFile(string relativePath, string cachePath, bool preserveExistingContent, bool created, bool writable, Func<FileStream> open) => open();
+    public void PerformDirectoryCreate(string relativePath, string cachePath, Action create) => create();
+    public void DeleteRequested(string relativePath, string cachePath, bool isDirectory) { }
+    public void DeleteRequestCompleted(string relativePath, bool deletePending) { }
+    public void PerformDelete(string relativePath, bool isDirectory, Action deleteCache) => deleteCache();
+    public void PerformMove(string oldPath, string newPath, bool isDirectory, bool replace, Action move) => move();
+}

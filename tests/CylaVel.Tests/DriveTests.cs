@@ -135,4 +135,25 @@ public class DriveTests(ServerStandIn server) : IClassFixture<ServerStandIn>
         finally { DriveMount.Dispose(); }
         Assert.False(DriveMount.IsMounted);
     }
+
+    [Fact]
+    public async Task TheSyncFolderMountsAsAPlainMirror()
+    {
+        var credentials = await TransportTests.EnrollLegacyAsync(server, "drive-sync");
+        await server.AdminAsync("mode?device=drive-sync&mode=sync");
+        credentials.SyncPath = Path.Combine(TestEnvironment.NewFolder(), "CylaVel");
+        var state = new SyncState();
+        using var engine = new SyncEngine(credentials, AgentConnection.CreateApi(credentials), TestEnvironment.NewFolder(), () => state, saved => state = saved);
+        try
+        {
+            // As the window mounts it: the sync engine brings no hooks.
+            Assert.True(DriveMount.EnsureMounted(out var error, null, credentials.SyncPath, null), error);
+            var local = Path.Combine(TestEnvironment.NewFolder(), "notes.txt");
+            File.WriteAllText(local, "in the sync folder");
+            JDrive("put", local, "/notes.txt");
+            await engine.PassAsync(default);
+            Assert.Contains("\"path\":\"notes.txt\"", await server.StateAsync());
+        }
+        finally { DriveMount.Dispose(); }
+    }
 }

@@ -169,4 +169,17 @@ public class EngineTests(ServerStandIn server) : IClassFixture<ServerStandIn>
         await UntilServer(state => state.Contains("\"size\":13"), "the local edit");
         Assert.Contains("\"path\":\"mine.txt\",\"revision\"", await server.StateAsync());
     }
+
+    [Fact]
+    public async Task AServerModeChangeDrainsTheEngineForTheSwitch()
+    {
+        using var device = await StartAsync("engine-switch");
+        string? announced = null;
+        device.Engine.StorageModeChanged += mode => announced = mode;
+        await Until(() => device.Engine.CanAccessDrive, "availability");
+        await server.AdminAsync("mode?device=engine-switch&mode=sync");
+        await Until(() => announced == "sync", "the mode change");
+        // The window checks the engine again after draining it, as it does here.
+        Assert.True(await device.Engine.PrepareForStorageModeSwitchAsync(default) && device.Engine.CanSwitchStorageMode);
+    }
 }
