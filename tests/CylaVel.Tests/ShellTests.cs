@@ -54,4 +54,17 @@ public class ShellTests
         using var run = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
         Assert.Null(run?.GetValue("CylaVel"));
     }
+
+    [Fact]
+    public void TheShellExtensionIsRegisteredOnlyFromTheInstalledManifest()
+    {
+        TestEnvironment.Isolate();
+        var files = ShellIntegration.PrepareFiles();
+        Assert.Equal(0, ShellIntegration.RegisterElevated(files.Manifest));
+        using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers\   CylaVelDone"))
+            Assert.Equal("{6B1A1F3C-4E2D-4C1B-9F0A-2D3C4B5A6E73}", key?.GetValue(""));
+        var elsewhere = Path.Combine(TestEnvironment.NewFolder(), "overlay.json");
+        File.Copy(files.Manifest, elsewhere);
+        Assert.Equal(2, ShellIntegration.RegisterElevated(elsewhere));
+    }
 }

@@ -16,6 +16,8 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("CYLAVEL_SYNC_POLL_SECONDS", "1");
         Environment.SetEnvironmentVariable("CYLAVEL_DRIVES", Path.Combine(Root, "drives"));
         Environment.SetEnvironmentVariable("JDRIVE_SOCKET", Path.Combine(Root, "jdrive.sock"));
+        // Mono keeps HKEY_LOCAL_MACHINE under this folder instead of /etc/mono/registry.
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "machine-registry"));
     }
 
     public static void Isolate() { }
