@@ -20,7 +20,7 @@ internal static class DriveMount
 
     // Off Windows the stand-in driver mounts no folder a browser can list, so the drive opens on
     // the folder it mirrors.
-    public static string OpenPath { get { lock (Gate) return Path.DirectorySeparatorChar == '\\' ? AppConfig.CloudDriveRoot : _mountedPath ?? AppConfig.CloudDriveRoot; } }
+    public static string OpenPath { get { lock (Gate) return Environment.OSVersion.Platform == PlatformID.Win32NT ? AppConfig.CloudDriveRoot : _mountedPath ?? AppConfig.CloudDriveRoot; } }
 
     public static bool IsMounted { get { lock (Gate) return _instance is { IsDisposed: false } instance && instance.IsFileSystemRunning(); } }
 
@@ -82,7 +82,7 @@ internal static class DriveMount
     public static bool ProbeAccessible()
     {
         if (!IsMounted) return false;
-        try { return Path.DirectorySeparatorChar != '\\' || Directory.Exists(OpenPath); }
+        try { return Environment.OSVersion.Platform != PlatformID.Win32NT || Directory.Exists(OpenPath); }
         catch (IOException) { return false; }
     }
 

@@ -201,7 +201,7 @@ internal sealed class SyncEngine : ISyncActivitySource
             lock (_gate)
             {
                 foreach (var table in new[] { _state.Files, _state.Directories })
-                    foreach (var path in table.Keys.Where(path => IsSameOrChild(path, delete.Path)).ToArray()) table.Remove(path);
+                    foreach (var path in table.Keys.Where(path => CloudDeleteView.Within(path, delete.Path)).ToArray()) table.Remove(path);
                 _saveState(_state);
             }
             _deletions.Complete(delete);
@@ -384,9 +384,6 @@ internal sealed class SyncEngine : ISyncActivitySource
     }
 
     private string Full(string relative) => Path.Combine(_root, relative.Replace('/', Path.DirectorySeparatorChar));
-
-    private static bool IsSameOrChild(string path, string parent) =>
-        path.Equals(parent, StringComparison.OrdinalIgnoreCase) || path.StartsWith(parent + "/", StringComparison.OrdinalIgnoreCase);
 
     private void Track(string path, string kind, SyncQueuePhase phase, long done = 0, long total = 0)
     {

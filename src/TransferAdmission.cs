@@ -84,10 +84,7 @@ internal sealed class TransferAdmission
         };
     }
 
-    private static bool Overlaps(string a, string b) =>
-        string.Equals(a, b, StringComparison.OrdinalIgnoreCase)
-        || a.StartsWith(b + "/", StringComparison.OrdinalIgnoreCase)
-        || b.StartsWith(a + "/", StringComparison.OrdinalIgnoreCase);
+    private static bool Overlaps(string a, string b) => CloudDeleteView.Within(a, b) || CloudDeleteView.Within(b, a);
 }
 
 /// <summary>
