@@ -68,6 +68,17 @@ internal static class NativeFileIdentity
         return length <= 0 ? null : System.Text.Encoding.UTF8.GetString(buffer, 0, (int)length);
     }
 
+    /// <summary>
+    /// The blocks a file holds on disk, outside Windows: st_blocks lies at byte 64 of struct stat
+    /// on x86-64 and Arm64 Linux alike.
+    /// </summary>
+    public static long DataBlocks(string path)
+    {
+        var buffer = new byte[256];
+        if (stat(path, buffer) != 0) throw new IOException("Cannot read file blocks: " + path);
+        return BitConverter.ToInt64(buffer, 64);
+    }
+
     [DllImport("libc", SetLastError = true)]
     private static extern int stat(string path, byte[] buffer);
     [DllImport("libc", SetLastError = true)]
@@ -172,6 +183,17 @@ internal static class CacheSparseWriter
         if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
         if (!DeviceIoControl(stream.SafeFileHandle, 0x000900C4, IntPtr.Zero, 0, IntPtr.Zero, 0, out _, IntPtr.Zero))
             throw new IOException("Cannot mark the cache file sparse", Marshal.GetHRForLastWin32Error());
+    }
+
+    /// <summary>
+    /// A cache file's attributes with SparseFile where it is a placeholder: NTFS sets the
+    /// attribute itself; elsewhere a placeholder is a file that holds no data blocks.
+    /// </summary>
+    internal static FileAttributes Attributes(string path)
+    {
+        var attributes = File.GetAttributes(path);
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) return attributes;
+        return NativeFileIdentity.DataBlocks(path) == 0 ? attributes | FileAttributes.SparseFile : attributes;
     }
 
     [DllImport("kernel32.dll", SetLastError = true)]

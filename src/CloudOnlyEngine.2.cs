@@ -49,7 +49,7 @@ namespace CylaVel
                 // A full, non-sparse local copy about to be replaced is preserved first, so local
                 // bytes are not lost when the cloud version is downloaded over them.
                 if (OnlineOnly && File.Exists(cachePath)
-                    && (File.GetAttributes(cachePath) & FileAttributes.SparseFile) == 0)
+                    && (CacheSparseWriter.Attributes(cachePath) & FileAttributes.SparseFile) == 0)
                     PreserveBeforeHydration(relative, remote.Revision);
                 UpdateQueue(relative, "download", SyncQueuePhase.Queued, false, 0, remote.Size);
                 // Bytes go to a unique temporary file and reach cachePath only after size and
@@ -161,7 +161,7 @@ namespace CylaVel
                 // Sparse files are placeholders, so their length says nothing about the bytes
                 // actually present.
                 if (!CacheEntryMatchesSize(path, remote.Size)
-                    || (File.GetAttributes(path) & FileAttributes.SparseFile) != 0)
+                    || (CacheSparseWriter.Attributes(path) & FileAttributes.SparseFile) != 0)
                     return false;
                 // A pinned file may have been rewritten outside the mounted
                 // filesystem. Verify type and byte identity before using it to

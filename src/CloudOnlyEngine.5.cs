@@ -186,7 +186,7 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
         var path = FullPath(relative);
         try
         {
-            if (!File.Exists(path) || (File.GetAttributes(path)
+            if (!File.Exists(path) || (CacheSparseWriter.Attributes(path)
                 & (FileAttributes.SparseFile | FileAttributes.ReparsePoint)) != 0)
                 return;
         }
@@ -277,7 +277,7 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
             }
             var path = FullPath(relative);
             // Files that are already sparse or are reparse points have nothing left to free.
-            if (!File.Exists(path) || (File.GetAttributes(path)
+            if (!File.Exists(path) || (CacheSparseWriter.Attributes(path)
                 & (FileAttributes.SparseFile | FileAttributes.ReparsePoint)) != 0)
                 return;
             var legalHoldPath = _localPreservation?.CachePath(relative);

@@ -86,7 +86,7 @@ sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable, IMirror
             if (remote is null || HasNetworkOperation(relative) || IsDirtyOrOpen(relative) || IsPendingDelete(relative) || IsMetadataPath(relative) || _uploads.Find(relative) is not null) return;
             var path = FullPath(relative);
             if (!File.Exists(path)) return;
-            var attributes = File.GetAttributes(path);
+            var attributes = CacheSparseWriter.Attributes(path);
             if ((attributes & (FileAttributes.SparseFile | FileAttributes.ReparsePoint)) != 0) return;
             // FileShare.None keeps other openers out from the hash through the release, even while
             // the gate is not held.

@@ -459,7 +459,7 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
     {
         lock (_stateGate)
             return !OnlineOnly || _materialized.Contains(relative)
-                || (File.GetAttributes(full) & FileAttributes.SparseFile) == 0;
+                || (CacheSparseWriter.Attributes(full) & FileAttributes.SparseFile) == 0;
     }
 
     private void PreserveIndexedLocalCopy(string relative, long revision, string reason)

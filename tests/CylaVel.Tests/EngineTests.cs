@@ -136,6 +136,30 @@ public class EngineTests(ServerStandIn server) : IClassFixture<ServerStandIn>
     }
 
     [Fact]
+    public async Task ARemoteChangeKeepsARecoveryCopyOnlyOfLocalBytes()
+    {
+        using var device = await StartAsync("engine-preserve");
+        await Until(() => device.Engine.CanAccessDrive, "availability");
+        // Placeholders that were never read hold nothing of this device's to keep.
+        await server.AdminAsync("put?path=unread.txt", new StringContent("never read"));
+        await server.AdminAsync("put?path=shared.txt", new StringContent("v1"));
+        await Until(() => File.Exists(device.Full("unread.txt")) && File.Exists(device.Full("shared.txt")), "the placeholders");
+        await server.AdminAsync("delete?path=unread.txt");
+        await server.AdminAsync("put?path=shared.txt", new StringContent("version 2"));
+        await Until(() => !File.Exists(device.Full("unread.txt")) && new FileInfo(device.Full("shared.txt")).Length == 9, "the remote changes");
+        Assert.Empty(device.Engine.GetLocalRecoveryCopies());
+
+        // Local bytes that another device's file overtakes before they are sent are kept.
+        await server.AdminAsync("pause?device=engine-preserve");
+        await Until(() => device.Engine.IsSyncPaused, "the pause");
+        Write(device, "unsent.txt", "my unsent file");
+        await server.AdminAsync("put?path=unsent.txt", new StringContent("theirs"));
+        await server.AdminAsync("resume?device=engine-preserve");
+        await Until(() => device.Engine.GetLocalRecoveryCopies().Length > 0, "the recovery copy");
+        Assert.Equal("my unsent file", File.ReadAllText(device.Engine.GetLocalRecoveryCopies()[0].Path));
+    }
+
+    [Fact]
     public async Task APausedDeviceHoldsWorkAndResumes()
     {
         using var device = await StartAsync("engine-pause");
