@@ -27,7 +27,7 @@ internal static class DriveMount
     public static bool CanBeginTransition => Transition.CanFreeze;
 
     /// <summary>
-    /// Freezes the mount: no new open starts until CancelTransition.
+    /// Freezes the mount: no new open starts until CancelTransition or the next mount.
     /// </summary>
     public static bool TryBeginTransition() => Transition.TryFreeze();
 
@@ -65,6 +65,8 @@ internal static class DriveMount
                     })
                     .Build(mirror);
                 _mountedPath = mountPath;
+                // The transition that took the last mount down ends with the new one.
+                Transition.Resume();
                 return true;
             }
             catch (Exception exception) when (exception is DokanException or DllNotFoundException or EntryPointNotFoundException or IOException or UnauthorizedAccessException)

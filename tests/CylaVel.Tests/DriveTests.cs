@@ -131,6 +131,11 @@ public class DriveTests(ServerStandIn server) : IClassFixture<ServerStandIn>
             await UntilServer(state => state.Contains("\"path\":\"folder/plan.txt\""), "the move");
             JDrive("rm", "/folder/plan.txt");
             await UntilServer(state => !state.Contains("plan.txt"), "the delete");
+            // Taken down as the window does while the drive is unavailable, then mounted again.
+            Assert.True(DriveMount.TryBeginTransition());
+            DriveMount.Dispose();
+            Assert.True(DriveMount.EnsureMounted(out error, null, engine.CachePath, engine), error);
+            Assert.Contains("folder", JDrive("ls", "/"));
         }
         finally { DriveMount.Dispose(); }
         Assert.False(DriveMount.IsMounted);
