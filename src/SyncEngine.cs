@@ -232,6 +232,14 @@ internal sealed class SyncEngine : ISyncActivitySource
         var remoteFolders = new HashSet<string>(manifest.Directories.Select(directory => directory.Path), StringComparer.OrdinalIgnoreCase);
         var (localFiles, localFolders) = Scan();
 
+        // New folders reach the server before the files that go into them, renamed ones too.
+        foreach (var folder in localFolders.Where(folder => !remoteFolders.Contains(folder) && !_state.Directories.ContainsKey(folder)).OrderBy(folder => folder.Length))
+        {
+            Track(folder, "mkdir", SyncQueuePhase.Queued);
+            _directories.Prepare(folder);
+        }
+        await DrainOutboxesAsync(token);
+
         // A file that vanished while one with its size and time appeared is a rename.
         foreach (var (path, known) in _state.Files.ToArray())
         {
@@ -245,15 +253,11 @@ internal sealed class SyncEngine : ISyncActivitySource
             return;
         }
 
-        foreach (var folder in localFolders.Where(folder => !remoteFolders.Contains(folder) && !_state.Directories.ContainsKey(folder)).OrderBy(folder => folder.Length))
-        {
-            Track(folder, "mkdir", SyncQueuePhase.Queued);
-            _directories.Prepare(folder);
-        }
         foreach (var folder in remoteFolders.Where(folder => !localFolders.Contains(folder)).OrderBy(folder => folder.Length))
         {
             if (_state.Directories.ContainsKey(folder))
             {
+                if (_deletions.Pending.Any(item => CloudDeleteView.Within(folder, item.Path))) continue;
                 // Deleted here: the server deletes what it has under it, if that is what was seen.
                 Track(folder, "delete", SyncQueuePhase.Queued);
                 _deletions.Prepare(folder, Snapshot(folder));
@@ -263,8 +267,6 @@ internal sealed class SyncEngine : ISyncActivitySource
             lock (_gate) _state.Directories[folder] = new SyncEntryState { Revision = manifest.Directories.First(d => string.Equals(d.Path, folder, StringComparison.OrdinalIgnoreCase)).Revision };
             Track(folder, "receive-folder", SyncQueuePhase.Done);
         }
-        // New folders reach the server before the files that go into them.
-        await DrainOutboxesAsync(token);
 
         foreach (var path in localFiles.Keys.Concat(remoteFiles.Keys).Concat(_state.Files.Keys).Distinct(StringComparer.OrdinalIgnoreCase).ToArray())
         {
@@ -286,6 +288,8 @@ internal sealed class SyncEngine : ISyncActivitySource
                 await DownloadAsync(remote, token);
             else if (local is null && known is not null && remote is not null)
             {
+                // What a folder delete sends already takes the files beneath it.
+                if (_deletions.Pending.Any(item => CloudDeleteView.Within(path, item.Path))) continue;
                 Track(path, "delete", SyncQueuePhase.Queued);
                 _deletions.Prepare(path, Snapshot(path));
             }

@@ -52,7 +52,7 @@ sealed record Options(string? Data, string LegacyCode, string TeamCode, string S
 {
     public static Options Parse(string[] args)
     {
-        string? Value(string name) => Array.IndexOf(args, name) is var at and >= 0 && at + 1 < args.Length ? args[at + 1] : null;
+        string? Value(string name) => Array.LastIndexOf(args, name) is var at and >= 0 && at + 1 < args.Length ? args[at + 1] : null;
         return new(Value("--data"), Value("--legacy-code") ?? "VELTEMEX-1A2B-3C4D", Value("--team-code") ?? "246810",
             Value("--storage-mode") ?? "cloud_only", long.Parse(Value("--quota") ?? "10737418240"),
             Value("--update-version"), Value("--update-file"), args.Contains("--bridge"),

@@ -56,6 +56,37 @@ public class SyncEngineTests(SyncServer server) : IClassFixture<SyncServer>
     }
 
     [Fact]
+    public async Task AFolderRenameMovesItsFilesAndSyncGoesOn()
+    {
+        using var folder = await StartAsync("sync-rename-folder");
+        Directory.CreateDirectory(folder.Full("proj/sub"));
+        File.WriteAllText(folder.Full("proj/sub/note.txt"), "in the folder");
+        await folder.PassAsync();
+        Directory.Move(folder.Full("proj/sub"), folder.Full("proj/sub2"));
+        await folder.PassAsync();
+        await folder.PassAsync();
+        var state = await server.StateAsync();
+        Assert.Contains("\"path\":\"proj/sub2/note.txt\"", state);
+        Assert.DoesNotContain("\"path\":\"proj/sub\"", state);
+        Assert.True(folder.Engine.CanSwitchStorageMode);
+    }
+
+    [Fact]
+    public async Task ADeletedFolderStaysDeleted()
+    {
+        using var folder = await StartAsync("sync-delete-folder");
+        Directory.CreateDirectory(folder.Full("deldir"));
+        File.WriteAllText(folder.Full("deldir/a.txt"), "first");
+        File.WriteAllText(folder.Full("deldir/b.txt"), "second");
+        await folder.PassAsync();
+        Directory.Delete(folder.Full("deldir"), true);
+        await folder.PassAsync();
+        await folder.PassAsync();
+        Assert.False(Directory.Exists(folder.Full("deldir")));
+        Assert.DoesNotContain("deldir", await server.StateAsync());
+    }
+
+    [Fact]
     public async Task ServerFilesFoldersAndDeletesArriveInTheFolder()
     {
         using var folder = await StartAsync("sync-down");
