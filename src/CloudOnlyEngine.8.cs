@@ -297,7 +297,9 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
         lock (_stateGate)
             gone = _remoteFiles.Keys.Select(path => (Path: path, Directory: false))
                 .Concat(_remoteDirectories.Select(path => (Path: path, Directory: true)))
-                .Where(entry => !present.Contains(entry.Path))
+                // What the cache took from the server in an earlier run counts too.
+                .Concat(_observed.Select(item => (Path: item.Key, item.Value.Directory)))
+                .Where(entry => !present.Contains(entry.Path)).Distinct()
                 .OrderByDescending(entry => entry.Path.Length)
                 .Select(entry => entry.Path + (entry.Directory ? "/" : "")).ToArray();
         changes.AddRange(gone.Select(path => new OrderedChange(0, manifest.Revision, "tombstone",

@@ -195,6 +195,26 @@ public class EngineTests(ServerStandIn server) : IClassFixture<ServerStandIn>
     }
 
     [Fact]
+    public async Task FilesDeletedWhileInSyncModeLeaveTheDriveOnTheSwitchBack()
+    {
+        var credentials = await TransportTests.EnrollLegacyAsync(server, "engine-modes");
+        using (var device = new Device((CloudOnlyEngine)AgentConnection.CreateEngine(credentials, StorageModes.CloudOnly)))
+        {
+            device.Engine.Start();
+            await Until(() => device.Engine.CanAccessDrive, "availability");
+            Write(device, "switched.txt", "sent before the switch");
+            await UntilServer(state => state.Contains("\"path\":\"switched.txt\""), "the upload");
+            await server.AdminAsync("mode?device=engine-modes&mode=sync");
+            Assert.True(await device.Engine.PrepareForStorageModeSwitchAsync(default));
+        }
+        await server.AdminAsync("delete?path=switched.txt");
+        await server.AdminAsync("mode?device=engine-modes&mode=cloud_only");
+        using var back = new Device((CloudOnlyEngine)AgentConnection.CreateEngine(credentials, StorageModes.CloudOnly));
+        back.Engine.Start();
+        await Until(() => !File.Exists(back.Full("switched.txt")), "the delete on the drive");
+    }
+
+    [Fact]
     public async Task AServerModeChangeDrainsTheEngineForTheSwitch()
     {
         using var device = await StartAsync("engine-switch");
