@@ -247,6 +247,8 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
             if (heartbeat.QuotaBytes > 0) CapacityChanged?.Invoke(heartbeat.QuotaBytes, heartbeat.UsedBytes);
             if (StorageModes.Normalize(heartbeat.StorageMode) != StorageModes.CloudOnly)
             {
+                // The switch waits for the cache left by completed deletes.
+                await RetryPendingDeleteCacheCleanupAsync(token);
                 StorageModeChanged?.Invoke(StorageModes.Normalize(heartbeat.StorageMode));
                 return 0;
             }
