@@ -51,7 +51,10 @@ internal sealed class RuntimeExecutableIdentity
     internal static string? ExecutableOf(Process process)
     {
         if (Environment.OSVersion.Platform == PlatformID.Win32NT) return process.MainModule?.FileName;
-        var arguments = File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0');
+        string[] arguments;
+        // A process that exits while it is read is gone, so it is none of the programs asked for.
+        try { arguments = File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0'); }
+        catch (IOException) when (!Directory.Exists("/proc/" + process.Id)) { return null; }
         var program = System.IO.Path.GetFileName(arguments[0]).StartsWith("mono", StringComparison.Ordinal)
             ? arguments.Skip(1).FirstOrDefault(argument => argument.Length > 0 && !argument.StartsWith("-", StringComparison.Ordinal))
             : arguments[0];
