@@ -13,7 +13,6 @@ internal sealed class VerifiedUpdatePackage : IDisposable
 {
     private readonly object _gate = new();
     private readonly Dictionary<string, (long Length, DateTime Written)> _verified = new(StringComparer.OrdinalIgnoreCase);
-    private bool _disposed;
 
     public async Task<bool> VerifyAsync(string stagedPath, ClientUpdateCommand command, CancellationToken cancellationToken)
     {
@@ -21,17 +20,19 @@ internal sealed class VerifiedUpdatePackage : IDisposable
         var info = new FileInfo(stagedPath);
         lock (_gate)
         {
-            ObjectDisposedException.ThrowIf(_disposed, this);
             if (info.Exists && _verified.TryGetValue(key, out var seen) && seen == (info.Length, info.LastWriteTimeUtc)) return true;
             _verified.Remove(key);
         }
         if (!await AutomaticUpdate.IsVerifiedPackageAsync(stagedPath, command, cancellationToken)) return false;
         info.Refresh();
-        lock (_gate) if (!_disposed) _verified[key] = (info.Length, info.LastWriteTimeUtc);
+        lock (_gate) _verified[key] = (info.Length, info.LastWriteTimeUtc);
         return true;
     }
 
-    public void Dispose() { lock (_gate) { _disposed = true; _verified.Clear(); } }
+    /// <summary>
+    /// Forgets what was verified, so the next attempt verifies its package again.
+    /// </summary>
+    public void Dispose() { lock (_gate) _verified.Clear(); }
 }
 
 /// <summary>

@@ -42,6 +42,27 @@ public class UpdateTests
     }
 
     [Fact]
+    public async Task AnAttemptAfterAFailedVerificationVerifiesTheRightPackage()
+    {
+        var file = Path.Combine(TestEnvironment.NewFolder(), "CylaVel.exe");
+        byte[] package = [5, 6, 7, 8, 9];
+        File.WriteAllBytes(file, package);
+        using var server = new ServerStandIn("--update-version", "99.0.0.0", "--update-file", file);
+        var credentials = await TransportTests.EnrollLegacyAsync(server, "update-retry");
+        using var api = AgentConnection.CreateApi(credentials);
+        var command = (await api.HeartbeatAsync(default)).ClientUpdate!;
+        // The window keeps one cache for the whole run and hands it to every attempt.
+        using var cache = new VerifiedUpdatePackage();
+        var scope = new UpdateExecutionScope(TestEnvironment.NewFolder());
+        Task<UpdateAttemptOutcome> AttemptAsync() => AutomaticUpdate.DownloadAndLaunchAsync(credentials, command, null, default,
+            _ => Task.FromResult(false), () => false, () => { }, null, cache, scope);
+        File.WriteAllBytes(file, [0, 0, 0, 0, 0]);
+        Assert.Equal(UpdateAttemptOutcome.Failed, await AttemptAsync());
+        File.WriteAllBytes(file, package);
+        Assert.Equal(UpdateAttemptOutcome.Deferred, await AttemptAsync());
+    }
+
+    [Fact]
     public void AFaultBeforeCommitPutsThePreviousProgramBack()
     {
         var (installed, prepared, backup, previous, package) = Install();
