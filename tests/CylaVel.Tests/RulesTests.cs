@@ -60,6 +60,7 @@ public class LocalSyncPathTests
     [Fact]
     public void PrefersDThenCAndThrowsWithoutEither()
     {
+        TestEnvironment.Isolate();
         Assert.Equal(LocalSyncPath.Drive(@"D:\CylaVel"), LocalSyncPath.Select(_ => true));
         Assert.Equal(LocalSyncPath.Drive(@"C:\CylaVel"), LocalSyncPath.Select(root => root == LocalSyncPath.Drive(@"C:\")));
         Assert.Throws<DirectoryNotFoundException>(() => LocalSyncPath.Select(_ => false));
