@@ -200,11 +200,14 @@ public class EngineTests(ServerStandIn server) : IClassFixture<ServerStandIn>
         var credentials = await TransportTests.EnrollLegacyAsync(server, "engine-modes");
         using (var device = new Device((CloudOnlyEngine)AgentConnection.CreateEngine(credentials, StorageModes.CloudOnly)))
         {
+            string? announced = null;
+            device.Engine.StorageModeChanged += mode => announced = mode;
             device.Engine.Start();
             await Until(() => device.Engine.CanAccessDrive, "availability");
             Write(device, "switched.txt", "sent before the switch");
             await UntilServer(state => state.Contains("\"path\":\"switched.txt\""), "the upload");
             await server.AdminAsync("mode?device=engine-modes&mode=sync");
+            await Until(() => announced == "sync", "the mode change");
             Assert.True(await device.Engine.PrepareForStorageModeSwitchAsync(default));
         }
         await server.AdminAsync("delete?path=switched.txt");
