@@ -62,18 +62,10 @@ internal sealed class ApiClient:IAgentApi {
             root.GetProperty("bootstrap_revision").GetInt64(),root.GetProperty("control_plane").GetString()!,
             root.GetProperty("storage_mode").GetString()!);
     }
-    public async Task ReportClientUpdateAsync(string commandId,string status,int progress,string? error=null,
-        CancellationToken cancellationToken=default,UpdateRollbackReport? rollback=null) {
-        object payload=rollback==null?
-            new{command=commandId,status,progress,error=error??""}:
-            new{command=commandId,status,progress,error=error??"",rollback};
-        using JsonDocument response=JsonDocument.Parse(await SendAsync("client_update_status",payload,8192,cancellationToken));
-        if(!response.RootElement.GetProperty("ok").GetBoolean())
-            throw new InvalidDataException("Update status acknowledgement failed");
-        if(status=="applying" && (!response.RootElement.TryGetProperty("accepted",out JsonElement accepted)
-            || !accepted.GetBoolean()))
-            throw new InvalidDataException("Server did not accept this update apply attempt");
-    }
+    public Task ReportClientUpdateAsync(string commandId,string status,int progress,string? error=null,
+        CancellationToken cancellationToken=default,UpdateRollbackReport? rollback=null)=>
+        PostgresAgentApi.SendClientUpdateStatusAsync((endpoint,payload,limit,token)=>SendAsync(endpoint,payload,limit,token),
+            commandId,status,progress,error,cancellationToken,rollback);
     public async Task DownloadClientUpdateAsync(ClientUpdateCommand command,string destination,
         Action<long,long> progress,CancellationToken cancellationToken) {
         using HttpResponseMessage response=await _control.GetAsync(_origin+command.DownloadUrl,

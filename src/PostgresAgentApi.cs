@@ -21,12 +21,18 @@ internal sealed class PostgresAgentApi:IAgentApi,IDisposable,IOrderedNamespaceRe
             throw new InvalidDataException("Update journal origin does not match authenticated API");
         return session.DownloadAsync(_control,progress,token);
     }
-    internal async Task ReportClientUpdateAsync(string command,string status,int progress,
-        string? error=null,CancellationToken cancellationToken=default,UpdateRollbackReport? rollback=null) {
+    internal Task ReportClientUpdateAsync(string command,string status,int progress,
+        string? error=null,CancellationToken cancellationToken=default,UpdateRollbackReport? rollback=null)=>
+        SendClientUpdateStatusAsync(SendAsync,command,status,progress,error,cancellationToken,rollback);
+    /// <summary>
+    /// The update status report as each control plane sends it through its own call.
+    /// </summary>
+    internal static async Task SendClientUpdateStatusAsync(Func<string,object,int,CancellationToken,Task<string>> send,
+        string command,string status,int progress,string? error,CancellationToken cancellationToken,UpdateRollbackReport? rollback) {
         object payload=rollback==null?
             new{command,status,progress,error=error??""}:
             new{command,status,progress,error=error??"",rollback};
-        using JsonDocument response=JsonDocument.Parse(await SendAsync("client_update_status",
+        using JsonDocument response=JsonDocument.Parse(await send("client_update_status",
             payload,8192,cancellationToken));
         if(!response.RootElement.GetProperty("ok").GetBoolean())
             throw new InvalidDataException("Update status acknowledgement failed");
