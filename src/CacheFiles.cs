@@ -35,8 +35,7 @@ internal static class NativeFileIdentity
             if (handle.IsInvalid) throw new IOException("Cannot read file identity", Marshal.GetHRForLastWin32Error());
             return Read(handle);
         }
-        var buffer = new byte[256];
-        if (stat(path, buffer) != 0) throw new IOException("Cannot read file identity: " + path);
+        var buffer = Stat(path);
         // x86_64 Linux struct stat: st_dev, st_ino, st_nlink, each 8 bytes.
         return (BitConverter.ToUInt64(buffer, 0), BitConverter.ToUInt64(buffer, 8), (uint)BitConverter.ToUInt64(buffer, 16));
     }
@@ -72,11 +71,16 @@ internal static class NativeFileIdentity
     /// The blocks a file holds on disk, outside Windows: st_blocks lies at byte 64 of struct stat
     /// on x86-64 and Arm64 Linux alike.
     /// </summary>
-    public static long DataBlocks(string path)
+    public static long DataBlocks(string path) => BitConverter.ToInt64(Stat(path), 64);
+
+    /// <summary>
+    /// The struct stat of a path, outside Windows.
+    /// </summary>
+    private static byte[] Stat(string path)
     {
         var buffer = new byte[256];
-        if (stat(path, buffer) != 0) throw new IOException("Cannot read file blocks: " + path);
-        return BitConverter.ToInt64(buffer, 64);
+        if (stat(path, buffer) != 0) throw new IOException("Cannot read file identity: " + path);
+        return buffer;
     }
 
     [DllImport("libc", SetLastError = true)]
