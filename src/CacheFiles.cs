@@ -36,8 +36,10 @@ internal static class NativeFileIdentity
             return Read(handle);
         }
         var buffer = Stat(path);
-        // x86_64 Linux struct stat: st_dev, st_ino, st_nlink, each 8 bytes.
-        return (BitConverter.ToUInt64(buffer, 0), BitConverter.ToUInt64(buffer, 8), (uint)BitConverter.ToUInt64(buffer, 16));
+        // Linux struct stat: st_dev and st_ino, 8 bytes each; then st_nlink as 8 bytes on x86_64, and
+        // on Arm64 (the generic layout) as 4 bytes after the 4-byte st_mode.
+        var links = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? BitConverter.ToUInt32(buffer, 20) : (uint)BitConverter.ToUInt64(buffer, 16);
+        return (BitConverter.ToUInt64(buffer, 0), BitConverter.ToUInt64(buffer, 8), links);
     }
 
     public static (ulong Volume, ulong FileId, uint Links) Read(SafeFileHandle handle)
