@@ -146,18 +146,16 @@ internal sealed class SyncEngine : ISyncActivitySource
         if (!heartbeat.Ok || heartbeat.Status != "active") { Pause("หยุดซิงก์ชั่วคราว · งานใหม่เก็บไว้ในเครื่องและจะทำต่ออัตโนมัติ"); return; }
         if (Interlocked.Exchange(ref _paused, 0) != 0) StatusChanged?.Invoke("ซิงก์สองทางทำงานต่อแล้ว", true);
         if (heartbeat.QuotaBytes > 0) CapacityChanged?.Invoke(heartbeat.QuotaBytes, heartbeat.UsedBytes);
-        if (StorageModes.Normalize(heartbeat.StorageMode) != StorageModes.Sync)
-        {
-            StorageModeChanged?.Invoke(StorageModes.Normalize(heartbeat.StorageMode));
-            return;
-        }
         await DrainOutboxesAsync(token);
         var manifest = await _api.ManifestAsync(0, token);
         PostgresSyncManifest.AddSnapshotDeletions(manifest, _state);
-        await ReconcileAsync(manifest, token);
+        var compared = await ReconcileAsync(manifest, token);
         _state.LastRevision = Math.Max(_state.LastRevision, manifest.Revision);
         _saveState(_state);
         Publish();
+        // Another mode is announced only once the local changes since the last pass were sent.
+        if (compared && StorageModes.Normalize(heartbeat.StorageMode) != StorageModes.Sync)
+            StorageModeChanged?.Invoke(StorageModes.Normalize(heartbeat.StorageMode));
     }
 
     /// <summary>
@@ -226,7 +224,11 @@ internal sealed class SyncEngine : ISyncActivitySource
         _state.Files.Select(item => (item.Key, item.Value.Revision, false))
             .Concat(_state.Directories.Select(item => (item.Key, item.Value.Revision, true))));
 
-    private async Task ReconcileAsync(ManifestResponse manifest, CancellationToken token)
+    /// <summary>
+    /// Compares the folder with the server; false when it stopped after sending a rename, which
+    /// leaves the rest to the next pass.
+    /// </summary>
+    private async Task<bool> ReconcileAsync(ManifestResponse manifest, CancellationToken token)
     {
         var remoteFiles = manifest.Files.ToDictionary(file => file.Path, StringComparer.OrdinalIgnoreCase);
         var remoteFolders = new HashSet<string>(manifest.Directories.Select(directory => directory.Path), StringComparer.OrdinalIgnoreCase);
@@ -250,7 +252,7 @@ internal sealed class SyncEngine : ISyncActivitySource
             _renames.Append(path, moved);
             Track(moved, "move", SyncQueuePhase.Queued);
             await DrainOutboxesAsync(token);
-            return;
+            return false;
         }
 
         foreach (var folder in remoteFolders.Where(folder => !localFolders.Contains(folder)).OrderBy(folder => folder.Length))
@@ -310,6 +312,7 @@ internal sealed class SyncEngine : ISyncActivitySource
             if (!Directory.Exists(Full(folder))) lock (_gate) _state.Directories.Remove(folder);
         }
         await DrainOutboxesAsync(token);
+        return true;
     }
 
     private async Task UploadAsync(string path, FileInfo local, long previousRevision, CancellationToken token)

@@ -113,6 +113,25 @@ public class SyncEngineTests(SyncServer server) : IClassFixture<SyncServer>
     }
 
     [Fact]
+    public async Task LocalChangesReachTheServerBeforeAnotherModeIsAnnounced()
+    {
+        using var folder = await StartAsync("sync-late-switch");
+        File.WriteAllText(folder.Full("alpha.txt"), "synced");
+        await folder.PassAsync();
+        File.Delete(folder.Full("alpha.txt"));
+        File.WriteAllText(folder.Full("r3new.txt"), "made just before the switch");
+        await server.AdminAsync("mode?device=" + folder.Credentials.DeviceId + "&mode=cloud_only");
+        string? announced = null;
+        Task<string>? atSwitch = null;
+        folder.Engine.StorageModeChanged += mode => (announced, atSwitch) = (mode, server.StateAsync());
+        await folder.PassAsync();
+        Assert.Equal("cloud_only", announced);
+        var state = await atSwitch!;
+        Assert.DoesNotContain("alpha.txt", state);
+        Assert.Contains("\"path\":\"r3new.txt\"", state);
+    }
+
+    [Fact]
     public async Task TheModeSwitchStopsTheWorkerAndTheCleanupCountsTheOldCopies()
     {
         using var folder = await StartAsync("sync-switch");
