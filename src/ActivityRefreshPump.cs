@@ -37,7 +37,9 @@ internal sealed class ActivityRefreshPump : IDisposable
         Interlocked.Exchange(ref _dirty,0);
         try
         {
-            if(_refresh()) {_failures=0;_timer.Interval=_interval;}
+            // A refresh that throws counts as a failed one, so it is retried after the back-off.
+            bool refreshed;try{refreshed=_refresh();}catch(Exception){refreshed=false;}
+            if(refreshed) {_failures=0;_timer.Interval=_interval;}
             else {_failures=Math.Min(4,_failures+1);_timer.Interval=(int)Math.Min(2000L,(long)_interval*(1<<_failures));
                 Interlocked.Exchange(ref _dirty,1);}
         }finally

@@ -158,9 +158,10 @@ namespace CylaVel
                     while (_pending.TryDequeue(out var job, out _))
                     {
                         job.Completion.TrySetCanceled(_token);
-                        // A job that is still Releasing is already running its release callback,
-                        // so it is not released a second time here.
-                        if (!job.Releasing) released.Add(job);
+                        // Only a Prepared job still holds an admission. One never admitted, or whose
+                        // attempt already released it, is not released here; one still Releasing
+                        // is already running its release callback.
+                        if (job.Prepared && !job.Releasing) released.Add(job);
                     }
                     foreach (var job in _admitting)
                         job.Completion.TrySetCanceled(_token);

@@ -152,7 +152,7 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
                     // retries after the short metadata delay.
                     if (pendingDescendants.Any(entry =>
                         !string.Equals(entry.Path, relative, StringComparison.OrdinalIgnoreCase)
-                        && IsSameOrChild(relative, entry.Path))
+                        && IsSameOrChild(entry.Path, relative))
                         || (!pendingDescendants.Any(entry => string.Equals(entry.Path, relative, StringComparison.OrdinalIgnoreCase))
                         && _pendingDeletes.Any(path =>
                         !string.Equals(path, relative, StringComparison.OrdinalIgnoreCase)

@@ -52,7 +52,7 @@ sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable, IMirror
             // cleanup before suspending updater writers; timing out here would
             // remove the marker and let a desktop mutation overlap an uploader
             // that is still moving its private temporary.
-            admitted!();
+            admitted?.Invoke();
             return await send();
         }
         finally

@@ -180,7 +180,8 @@ internal static class ControlPlaneBridgePreflight
 
     private static long RequireInt64(JsonElement root, string name)
     {
-        return root.TryGetProperty(name, out var value) && value.TryGetInt64(out var number)
+        return root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number
+            && value.TryGetInt64(out var number)
             ? number : throw new BridgeRefusal("cache_state_incomplete");
     }
 

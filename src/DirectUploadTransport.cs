@@ -213,10 +213,12 @@ internal static class DirectUploadTransport
         {
             using var document = JsonDocument.Parse(bytes);
             var reply = document.RootElement.Clone();
-            // A reply whose root is not a JSON object becomes a ControlFailure. The caller turns
-            // that into an Error response instead of throwing.
-            if (reply.ValueKind != JsonValueKind.Object)
-                throw new ControlFailure("Direct upload request failed", response.StatusCode);
+            // An error status, or a reply whose root is not a JSON object, becomes a ControlFailure
+            // carrying the reply's error code where it has one. The caller turns that into an Error
+            // response instead of throwing.
+            if (!response.IsSuccessStatusCode || reply.ValueKind != JsonValueKind.Object)
+                throw new ControlFailure(reply.ValueKind == JsonValueKind.Object && reply.TryGetProperty("error", out var code)
+                    && code.ValueKind == JsonValueKind.String ? code.GetString()! : "Direct upload request failed", response.StatusCode);
             return reply;
         }
         finally

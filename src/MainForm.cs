@@ -646,9 +646,10 @@ sealed class MainForm : Form {
 
    async void AutomaticUpdateTick(object? sender,EventArgs e)
    {
-     // Three gates apply: no credentials, an update already started, or another check still
-     // awaiting. The interlocked exchange stops timer ticks from overlapping across awaits.
-     if(_credentials==null
+     // Three gates apply: no credentials or a disconnected device, an update already started, or
+     // another check still awaiting. The interlocked exchange stops timer ticks from overlapping
+     // across awaits.
+     if(_credentials==null||SecretStore.IsDisconnected()
          ||Volatile.Read(ref _automaticUpdateStarted)!=0
          ||Interlocked.Exchange(ref _automaticUpdateCheckRunning,1)!=0)
        return;
@@ -1452,7 +1453,7 @@ sealed class MainForm : Form {
 
      // Each edge is clamped with an 8 px margin. A bottom taskbar flips the overlay to open below
      // the cursor only when there is no room above.
-     if (x < bounds.Left + 8) x = cursor.X - 8;
+     if (x < bounds.Left + 8) x = Math.Max(cursor.X - 8, bounds.Left + 8);
      if (x + width > bounds.Right - 8) x = bounds.Right - width - 8;
      if (y < bounds.Top + 8) y = cursor.Y + 18;
      if (y + height > bounds.Bottom - 8) y = bounds.Bottom - height - 8;

@@ -418,6 +418,8 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
         }
         catch (OperationCanceledException)
         {
+            UpdateQueue(relative, "upload", SyncQueuePhase.Queued, false);
+            throw;
         }
         catch (Exception exception)
             when (IsDevicePaused(exception))

@@ -25,7 +25,7 @@ internal sealed class SyncDriveBrowser : Form
 
     public SyncDriveBrowser(string syncRoot, Func<IReadOnlyDictionary<string, SyncQueueSnapshot>> snapshotProvider, string explorerTargetPath)
     {
-        _rootPath = Path.GetFullPath(syncRoot);
+        _rootPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(syncRoot));
         _openRootPath = Path.GetFullPath(explorerTargetPath);
         _currentDirectory = _rootPath;
         _snapshotProvider = snapshotProvider;
@@ -118,8 +118,8 @@ internal sealed class SyncDriveBrowser : Form
         Controls.Add(toolbar);
         Controls.Add(_currentPathLabel);
 
-        // Each tick advances the spinner frame and rebuilds the whole listing, which animates the
-        // syncing badges.
+        // Each tick advances the spinner frame and redraws the listing's badges, which animates the
+        // syncing ones.
         _refreshTimer = new System.Windows.Forms.Timer { Interval = 250 };
         _refreshTimer.Tick += (_, _) =>
         {
@@ -197,24 +197,39 @@ internal sealed class SyncDriveBrowser : Form
         }
 
         var states = _snapshotProvider();
-        var directories = Directory.EnumerateDirectories(_currentDirectory)
-            .OrderBy(Path.GetFileName, StringComparer.OrdinalIgnoreCase);
-        var files = Directory.EnumerateFiles(_currentDirectory)
-            .OrderBy(Path.GetFileName, StringComparer.OrdinalIgnoreCase);
+        // The folder is read whole before the list is touched. One that sync removes meanwhile, or
+        // that cannot be read, shows as empty instead of throwing with the list left in update.
+        string[] directories, files;
+        try
+        {
+            directories = Directory.EnumerateDirectories(_currentDirectory)
+                .OrderBy(Path.GetFileName, StringComparer.OrdinalIgnoreCase).ToArray();
+            files = Directory.EnumerateFiles(_currentDirectory)
+                .OrderBy(Path.GetFileName, StringComparer.OrdinalIgnoreCase).ToArray();
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            directories = files = [];
+        }
 
         _list.BeginUpdate();
-        _list.Items.Clear();
+        // While the folder lists the same entries, each item only takes its new image, so the
+        // selection and scroll position survive the 250 ms ticks; otherwise the list is rebuilt.
+        var existing = _list.Items.Cast<ListViewItem>().ToArray();
+        var keep = directories.Concat(files).SequenceEqual(existing.Select(item => (string)item.Tag));
+        if (!keep) _list.Items.Clear();
         // Images are rebuilt every pass because each key carries the spinner frame; clearing stops
         // the list from growing on every 250 ms tick.
         _icons.Images.Clear();
+        var index = 0;
         foreach (var directory in directories)
         {
-            AddItem(directory, true, states);
+            AddItem(directory, true, states, keep ? existing[index++] : null);
         }
 
         foreach (var file in files)
         {
-            AddItem(file, false, states);
+            AddItem(file, false, states, keep ? existing[index++] : null);
         }
 
         _list.EndUpdate();
@@ -241,7 +256,7 @@ internal sealed class SyncDriveBrowser : Form
         }
     }
 
-    private void AddItem(string path, bool isDirectory, IReadOnlyDictionary<string, SyncQueueSnapshot> states)
+    private void AddItem(string path, bool isDirectory, IReadOnlyDictionary<string, SyncQueueSnapshot> states, ListViewItem? existing = null)
     {
         var name = Path.GetFileName(path);
         var relative = GetRelativePath(path);
@@ -272,8 +287,8 @@ internal sealed class SyncDriveBrowser : Form
         }
 
         // The key includes the path, phase and spinner frame so each refresh registers a distinct
-        // image per item and animation step; the list is cleared beforehand, so keys never collide
-        // within one pass.
+        // image per item and animation step; the images are cleared beforehand, so keys never
+        // collide within one pass.
         var imageKey = $"{path}|{phase}|{_spinnerFrame}";
         // The renderer returns a new bitmap that is disposed right after it is added to the
         // ImageList.
@@ -283,6 +298,12 @@ internal sealed class SyncDriveBrowser : Form
         // Reading Handle forces the image list to create its native handle now, so the newly added
         // image is there before the item referencing it is drawn.
         _ = _icons.Handle;
+        if (existing is not null)
+        {
+            existing.ImageKey = imageKey;
+            return;
+        }
+
         var item = new ListViewItem(name, imageKey)
         {
             Tag = path,

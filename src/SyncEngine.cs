@@ -210,14 +210,14 @@ internal sealed class SyncEngine : ISyncActivitySource
 
     /// <summary>
     /// The oldest journaled rename becomes the one move in flight, with the snapshot of what the
-    /// server had under its old path.
+    /// server had under its old path where the plane takes one (the legacy plane does not).
     /// </summary>
     private PendingSyncMove? Promote()
     {
         if (_renames.Pending is not { } rename) return null;
         string snapshot;
         lock (_gate) snapshot = Snapshot(rename.OldPath);
-        return _moves.Prepare(rename.OldPath, rename.NewPath, rename.Id, snapshot);
+        return _moves.Prepare(rename.OldPath, rename.NewPath, rename.Id, AgentConnection.IsPostgres(_credentials) ? snapshot : null);
     }
 
     private string Snapshot(string root) => DeleteSnapshot.Compute(root,

@@ -89,11 +89,12 @@ internal sealed class SyncMoveOutbox
             ? await api.MoveWithReceiptAsync(entry.OldPath, entry.NewPath, replace: false, cancellationToken: ct, operationId: entry.Id)
             : await api.MoveWithSnapshotAsync(entry.OldPath, entry.NewPath, replace: false, operationId: entry.Id,
                 expectedSnapshot: entry.ExpectedSnapshot!, cancellationToken: ct);
-        // The receipt is kept only if it can be saved; on a failed write the entry is rolled back
-        // to uncommitted, so the next SendAsync resends under the same Id.
+        // The receipt is kept only if it passes the journal's own checks and can be saved;
+        // otherwise the entry is rolled back to uncommitted, so the next SendAsync resends under
+        // the same Id.
         entry.Receipt = receipt;
         entry.Committed = true;
-        try { Save(entry); }
+        try { Validate(entry); Save(entry); }
         catch { entry.Committed = false; entry.Receipt = null; throw; }
         return receipt;
     }

@@ -66,7 +66,9 @@ internal sealed class ControlPlaneBridgeTransaction
             if (credentials.DeviceId != journal.DeviceId) return ControlPlaneBridgeRecovery.Blocked;
             if (journal.Phase == "rolled_back") return credentials.ControlPlane == "legacy"
                 ? ControlPlaneBridgeRecovery.None : ControlPlaneBridgeRecovery.Blocked;
-            if (journal.Phase is "mounted" or "confirmed") return credentials.ControlPlane == "postgres"
+            // Legacy credentials in these phases come from an interrupted RollbackToLegacy, which is
+            // finished below.
+            if (journal.Phase is "mounted" or "confirmed" && credentials.ControlPlane != "legacy") return credentials.ControlPlane == "postgres"
                 ? ControlPlaneBridgeRecovery.PostgresConfirmationPending : ControlPlaneBridgeRecovery.Blocked;
 
             // Credentials already switched with the journal still before "mounted": only

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
+using System.Windows.Forms;
 using Xunit;
 
 namespace CylaVel.Tests;
@@ -25,6 +26,33 @@ public class ShellTests
         Assert.False(paths.TryGetProperty("old.txt", out _));
         ShellOverlayState.RefreshTheme();
         Assert.Contains("\"Theme\"", File.ReadAllText(ShellOverlayState.StatePath));
+    }
+
+    [Fact]
+    public void ARefreshOfTheTrayThatThrowsIsTriedAgain()
+    {
+        TestEnvironment.Isolate();
+        var calls = 0;
+        using var pump = new ActivityRefreshPump(action => action(), () => { if (++calls == 1) throw new IOException("busy"); }, 10);
+        pump.Request();
+        for (var waited = 0; calls < 2 && waited < 5000; waited += 10) { Application.DoEvents(); Thread.Sleep(10); }
+        Assert.Equal(2, calls);
+    }
+
+    [Fact]
+    public void TheDriveBrowserKeepsTheSelectionWhileItemsSync()
+    {
+        var root = TestEnvironment.NewFolder();
+        File.WriteAllText(Path.Combine(root, "a.txt"), "a");
+        File.WriteAllText(Path.Combine(root, "b.txt"), "b");
+        var states = new Dictionary<string, SyncQueueSnapshot> { ["b.txt"] = new() { RelativePath = "b.txt", Phase = SyncQueuePhase.Syncing } };
+        using var browser = new SyncDriveBrowser(root, () => states, root);
+        browser.Show();
+        browser.RefreshStatus();
+        var list = browser.Controls.OfType<ListView>().Single();
+        list.Items[0].Selected = true;
+        browser.RefreshStatus();
+        Assert.Equal("a.txt", Assert.Single(list.SelectedItems.Cast<ListViewItem>()).Text);
     }
 
     [Fact]

@@ -25,6 +25,27 @@ public class SecretStoreTests
     }
 }
 
+public class ControlPlaneBridgeTests
+{
+    [Fact]
+    public void ARollbackCutOffAfterTheLegacyCredentialsIsFinishedAtTheNextStart()
+    {
+        var appData = TestEnvironment.NewFolder();
+        var legacy = new DeviceCredentials { DeviceId = "0123456789abcdef", DeviceName = "desk", Token = "token", ServerBaseUrl = "http://127.0.0.1:5080", SyncPath = @"D:\CylaVel", ControlPlane = "legacy" };
+        var state = Path.Combine(appData, "CloudOnly", legacy.DeviceId);
+        Directory.CreateDirectory(state);
+        File.WriteAllText(Path.Combine(state, "cache-state.json"), "{\"SchemaVersion\":4}");
+        var transaction = ControlPlaneBridgeTransaction.Begin(legacy, new ControlPlaneBridgePreflight.Result(true, "ready", state, new string('d', 64), 1), appData);
+        transaction.MarkCredentialsSwitched();
+        transaction.MarkMounted();
+        DeviceCredentials? saved = null;
+        // The program stops right after the legacy credentials are written.
+        Assert.Throws<IOException>(() => transaction.RollbackToLegacy(legacy, null!, written => { saved = written; throw new IOException("cut off"); }));
+        Assert.Equal(ControlPlaneBridgeRecovery.LegacyRestored, ControlPlaneBridgeTransaction.Recover(saved!, appData));
+        Assert.True(File.Exists(Path.Combine(state, "cache-state.json")));
+    }
+}
+
 public class SyncStateStorageTests
 {
     [Theory]

@@ -96,6 +96,25 @@ public class StoreTests
     }
 
     [Fact]
+    public async Task TheRetryQueueReleasesOnlyTheAdmissionsItHoldsWhenCancelled()
+    {
+        using var cancel = new CancellationTokenSource();
+        var queue = new BackgroundRetryQueue(1, cancel.Token);
+        var running = new TaskCompletionSource<bool>();
+        var finish = new TaskCompletionSource<TimeSpan?>();
+        _ = queue.Enqueue(() => { running.TrySetResult(true); return finish.Task; });
+        await running.Task;
+        int admitted = 0, released = 0;
+        var waiting = queue.Enqueue(() => Task.FromResult<TimeSpan?>(null),
+            () => { Interlocked.Increment(ref admitted); return Task.CompletedTask; }, () => Interlocked.Increment(ref released));
+        cancel.Cancel();
+        await queue.Completion;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => waiting);
+        Assert.Equal((0, 0), (admitted, released));
+        finish.SetResult(null);
+    }
+
+    [Fact]
     public void PreservationKeepsACopyAndRefusesARedirectedPath()
     {
         var root = TestEnvironment.NewFolder();

@@ -15,7 +15,12 @@ public class SyncEngineTests(SyncServer server) : IClassFixture<SyncServer>
         public required SyncEngine Engine;
         public required string Root;
         public required DeviceCredentials Credentials;
+        public string Journal = TestEnvironment.NewFolder();
         public SyncState State = new();
+        public bool FailSave;
+        /// <summary>The engine over this folder and its journals, as the program starts it.</summary>
+        public SyncEngine Open() => new(Credentials, AgentConnection.CreateApi(Credentials), Journal, () => State,
+            saved => State = FailSave ? throw new IOException("state not saved") : saved);
         public string Full(string relative) => Path.Combine(Root, relative.Replace('/', Path.DirectorySeparatorChar));
         public Task PassAsync() => Engine.PassAsync(default);
         public void Dispose() => Engine.Dispose();
@@ -27,7 +32,7 @@ public class SyncEngineTests(SyncServer server) : IClassFixture<SyncServer>
         credentials.SyncPath = Path.Combine(TestEnvironment.NewFolder(), "CylaVel");
         var state = new SyncState();
         var folder = new Folder { Engine = null!, Root = credentials.SyncPath, Credentials = credentials, State = state };
-        folder.Engine = new SyncEngine(credentials, AgentConnection.CreateApi(credentials), TestEnvironment.NewFolder(), () => folder.State, saved => folder.State = saved);
+        folder.Engine = folder.Open();
         await folder.PassAsync();
         return folder;
     }
@@ -52,6 +57,25 @@ public class SyncEngineTests(SyncServer server) : IClassFixture<SyncServer>
         File.Delete(folder.Full("reports/quarter1.txt"));
         await folder.PassAsync();
         Assert.DoesNotContain("quarter1.txt", await server.StateAsync());
+        Assert.True(folder.Engine.CanSwitchStorageMode);
+    }
+
+    [Fact]
+    public async Task ARenameCutOffAfterTheServerTookItIsFinishedAtTheNextStart()
+    {
+        using var folder = await StartAsync("sync-rename-cut");
+        File.WriteAllText(folder.Full("draft.txt"), "draft");
+        await folder.PassAsync();
+        File.Move(folder.Full("draft.txt"), folder.Full("final.txt"));
+        folder.FailSave = true;
+        await Assert.ThrowsAsync<IOException>(folder.PassAsync);
+        folder.Engine.Dispose();
+        folder.FailSave = false;
+        folder.Engine = folder.Open();
+        await folder.PassAsync();
+        var state = await server.StateAsync();
+        Assert.Contains("\"path\":\"final.txt\"", state);
+        Assert.DoesNotContain("draft.txt", state);
         Assert.True(folder.Engine.CanSwitchStorageMode);
     }
 

@@ -88,6 +88,9 @@ public class TransportTests(ServerStandIn server) : IClassFixture<ServerStandIn>
         Assert.True(parts.Ok, parts.Error);
         Assert.Equal(large.Length, parts.File!.Size);
         Assert.Equal(large.AsSpan(16 * 1024 * 1024, 262144).ToArray(), await api.ReadRangeAsync(parts.File, 16 * 1024 * 1024, 262144, default));
+        // A paused device's upload ends with the server's error code, which the engines read as a pause.
+        await server.AdminAsync("pause?device=upload-legacy");
+        Assert.Equal("device_not_active", (await api.UploadAsync(TempFile(Random(10)), "paused.bin", 0, default, null, Operation())).Error);
     }
 
     [Fact]
