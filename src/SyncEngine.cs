@@ -215,9 +215,9 @@ internal sealed class SyncEngine : ISyncActivitySource
     private PendingSyncMove? Promote()
     {
         if (_renames.Pending is not { } rename) return null;
-        string snapshot;
-        lock (_gate) snapshot = Snapshot(rename.OldPath);
-        return _moves.Prepare(rename.OldPath, rename.NewPath, rename.Id, AgentConnection.IsPostgres(_credentials) ? snapshot : null);
+        string? snapshot = null;
+        if (AgentConnection.IsPostgres(_credentials)) lock (_gate) snapshot = Snapshot(rename.OldPath);
+        return _moves.Prepare(rename.OldPath, rename.NewPath, rename.Id, snapshot);
     }
 
     private string Snapshot(string root) => DeleteSnapshot.Compute(root,
