@@ -14,7 +14,7 @@ namespace CylaVel
         /// The priority is (due tick, sequence). The sequence breaks ties so that jobs due at the
         /// same tick run in enqueue order.
         /// </summary>
-        private readonly PriorityQueue<Job, (long Item1, long Item2)> _pending = new();
+        private readonly PriorityQueue<Job, (long Due, long Order)> _pending = new();
         private readonly HashSet<Job> _admitting = new();
         /// <summary>
         /// The maximum count of one collapses many signals into a single wake-up, so the pump
@@ -122,7 +122,7 @@ namespace CylaVel
                         // entry is due either.
                         while (!_paused && _active < _limit && _pending.TryPeek(out var job, out var order))
                         {
-                            var due = order.Item1 - now;
+                            var due = order.Due - now;
                             if (due > 0)
                             {
                                 // This clamp keeps the wait within the range WaitAsync accepts.

@@ -4,14 +4,12 @@ using System.Text.Json;
 using DokanNet;
 using DokanNetMirror;
 using FileAccess = DokanNet.FileAccess;
-using ApiFile = System.IO.File;
-using ApiDirectory = System.IO.Directory;
 
 namespace CylaVel;
 
 internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable, IMirrorHooks, IUpdateParticipant
 {
-    // A mutation must not return to the caller merely because Rust accepted it.
+    // A mutation must not return to the caller merely because the server accepted it.
     // The queue runs on the post-start event loop, never inside Dokan callbacks.
     private void QueueOperation(Func<Task> operation, BackgroundTransfer? admission = null)
     {
@@ -185,7 +183,7 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
                         ?? throw new IOException("Missing observed deletion view");
                     // The component is a write-once observation, never a mutable
                     // buffer. A lifetime increment may have inserted a child after
-                    // an empty-parent request, so this complete snapshot lets Rust
+                    // an empty-parent request, so this complete snapshot lets the server
                     // refuse that stale delete.
                     snapshot = deletionView.Snapshot(relative);
                 }
@@ -201,7 +199,7 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
                     // backoff retries until the server applies the delete.
                     throw new DeletionPendingException();
                 }
-                // Rust may have applied the deletion even though this process
+                // The server may have applied the deletion even though this process
                 // died before Cloud State handled the record. Its authoritative
                 // acknowledgement deliberately returns the affected Cloud Root;
                 // never confabulate an empty root (and thereby erase unrelated
@@ -450,7 +448,7 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
         {
             // With no in-memory state left, a cache body still on disk also counts as work; only
             // not-found answers return false, and other errors propagate.
-            ApiFile.GetAttributes(FullPath(relative));
+            File.GetAttributes(FullPath(relative));
             return true;
         }
         catch (FileNotFoundException) { return false; }
@@ -462,11 +460,11 @@ internal sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable
         var local = FullPath(relative);
         try
         {
-            if (ApiFile.Exists(local)) ApiFile.Delete(local);
-            else if (ApiDirectory.Exists(local)) ApiDirectory.Delete(local, true);
+            if (File.Exists(local)) File.Delete(local);
+            else if (Directory.Exists(local)) Directory.Delete(local, true);
             // A concurrent provider operation may hold a share-delete handle
             // briefly. Keep this in-memory tombstone and retry on a later pass.
-            return !ApiFile.Exists(local) && !ApiDirectory.Exists(local);
+            return !File.Exists(local) && !Directory.Exists(local);
         }
         catch (IOException) { return false; }
         catch (UnauthorizedAccessException) { return false; }

@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using DokanNet;
 using DokanNetMirror;
-using DiagFileMode = System.IO.FileMode;
 
 namespace CylaVel;
 
@@ -90,7 +89,7 @@ sealed partial class CloudOnlyEngine : ISyncActivitySource, IDisposable, IMirror
             if ((attributes & (FileAttributes.SparseFile | FileAttributes.ReparsePoint)) != 0) return;
             // FileShare.None keeps other openers out from the hash through the release, even while
             // the gate is not held.
-            openStream = new FileStream(path, DiagFileMode.Open, System.IO.FileAccess.ReadWrite, FileShare.None, 128 * 1024, useAsync: false);
+            openStream = new FileStream(path, FileMode.Open, System.IO.FileAccess.ReadWrite, FileShare.None, 128 * 1024, useAsync: false);
         }
         finally { _operationGate.Release(); }
         // Hashing runs outside the gate so that a long read does not block other namespace work.

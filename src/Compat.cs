@@ -32,13 +32,6 @@ internal static class CompatExtensions
         public static int Read(in int location) => Volatile.Read(ref Unsafe.AsRef(in location));
     }
 
-    extension(HttpStatusCode)
-    {
-        public static HttpStatusCode Locked => (HttpStatusCode)423;
-        public static HttpStatusCode TooManyRequests => (HttpStatusCode)429;
-        public static HttpStatusCode InsufficientStorage => (HttpStatusCode)507;
-    }
-
     /// <summary>
     /// The status a failed response carried; null when there was no response.
     /// </summary>

@@ -200,7 +200,7 @@ internal static class DirectUploadTransport
 
     private static async Task<JsonElement> ControlAsync(HttpClient client, string baseUrl, object payload, CancellationToken ct, bool postgresControl)
     {
-        var url = baseUrl.TrimEnd('/') + (postgresControl ? GbxDesktopSurface.DataPath : "/api/rest/v1.0.0/device-multipart.php");
+        var url = baseUrl.TrimEnd('/') + (postgresControl ? PostgresUploadControl.Route : "/api/rest/v1.0.0/device-multipart.php");
         using var response = await client.PostAsync(url, new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json"), ct);
         using var stream = await response.Content.ReadAsStreamAsync(ct);
         var buffer = new MemoryStream();

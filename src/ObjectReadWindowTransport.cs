@@ -52,7 +52,7 @@ namespace CylaVel
             var requested = (int)Math.Min(count, file.Size - offset);
             // Reported progress is capped at requested - 1. The caller never sees completion
             // before the bytes are actually copied out.
-            var window = await GetWindowAsync(file, offset, key, generation, ct, (received, base_) => progress?.Invoke(Math.Min(Math.Max(0, requested - 1), Math.Max(0, base_ + received - offset)), requested));
+            var window = await GetWindowAsync(file, offset, key, generation, ct, (received, windowOffset) => progress?.Invoke(Math.Min(Math.Max(0, requested - 1), Math.Max(0, windowOffset + received - offset)), requested));
             // Read-ahead starts only when the second block of a window is read. That is taken as a
             // sign of sequential access, and it triggers once per window.
             if (offset != file.Size && offset - start == BlockBytes) ScheduleReadAhead(file, start + _windowBytes, generation);

@@ -59,12 +59,12 @@ internal sealed class PostgresDriveBinding(string driveId)
     }
 }
 
-internal static class GbxDesktopSurface
+internal static class PostgresUploadControl
 {
     /// <summary>
     /// The v2 upload control (begin, inspect, parts, complete).
     /// </summary>
-    public const string DataPath = "/api/v2/upload.php";
+    public const string Route = "/api/v2/upload.php";
 }
 
 internal static class TransferIntegrity

@@ -1,5 +1,4 @@
 using DokanNet;
-using FILE_ACCESS = System.IO.FileAccess;
 
 namespace DokanNetMirror;
 
